@@ -6,7 +6,7 @@ public static class SafePaths
 {
     public static bool IsSafeRelative(string path)
     {
-        if (string.IsNullOrWhiteSpace(path) || Path.IsPathRooted(path) || path.Contains('\0')) return false;
+        if (string.IsNullOrWhiteSpace(path) || path.Contains('\0') || Path.IsPathRooted(path)) return false;
         var normalized = path.Replace('/', '\\');
         // Slashes are unified first, so drive prefixes such as "C:x" and UNC forms written with
         // either slash are refused.
