@@ -99,7 +99,7 @@ public static class ClientLifecycleService
         if(!IsSafePackageRootForRemoval(root))throw new InvalidOperationException("Автоудаление клиента остановлено: корень пакета не прошёл защитную проверку: "+root);
         // Single quotes, and the Unicode quote marks that PowerShell also accepts, are doubled.
         // This stops the path from closing the single-quoted literal.
-        string escaped=root.Replace("'","''",StringComparison.Ordinal).Replace("\u2018","\u2018\u2018",StringComparison.Ordinal).Replace("\u2019","\u2019\u2019",StringComparison.Ordinal).Replace("\u201A","\u201A\u201A",StringComparison.Ordinal).Replace("\u201B","\u201B\u201B",StringComparison.Ordinal);
+        string escaped=root.Replace("'","''").Replace("\u2018","\u2018\u2018").Replace("\u2019","\u2019\u2019").Replace("\u201A","\u201A\u201A").Replace("\u201B","\u201B\u201B");
         // The script waits up to 60 s for the given process to exit, then 750 ms more so file
         // handles are released, and then deletes the tree.
         string command="$ErrorActionPreference='SilentlyContinue'; try { Wait-Process -Id "+processId+" -Timeout 60 } catch {}; Start-Sleep -Milliseconds 750; Remove-Item -LiteralPath '"+escaped+"' -Recurse -Force";

@@ -23,7 +23,7 @@ public static class DiagnosticService {
                 buildId = ctx.Package.BuildId,
                 os = Environment.OSVersion.VersionString,
                 cpu,
-                ramBytes = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes,
+                ramBytes = new Microsoft.VisualBasic.Devices.ComputerInfo().TotalPhysicalMemory,
                 gpu = DetectGpu(),
                 selectedGameRoot = Mask(gameRoot),
                 detectedVersion = compatibility.DetectedVersion,

@@ -91,7 +91,7 @@ namespace SolmeDor
     if(streamStore!=null&&Archive.HasVerifiedManifest)return Archive.ResolvedFilesVerifiedStream(paths,streamStore);
     return paths.Select(f=>new ModInput{RelativePath=f.Item2,SourcePath=Archive.Extract(f.Item1)}).ToList();
   }
-  internal List<(string,string)> ResolvePaths(FomodSession session)
+  internal List<(string source,string relative)> ResolvePaths(FomodSession session)
   {
     // Selections are recalculated first so that visibility, types and flags reflect the current
     // choices. Any session error stops resolution.

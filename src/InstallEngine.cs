@@ -336,7 +336,7 @@ public sealed class InstallEngine
     /// </summary>
     private void PreflightInstall(string gameRoot, string externalArchives,
         IReadOnlyCollection<PayloadFileRecord> selectedFiles, IReadOnlyCollection<ArchivePart> selectedArchives,
-        IReadOnlySet<string> selectedComponentIds, long requiredPayloadBytes)
+        ISet<string> selectedComponentIds, long requiredPayloadBytes)
     {
         if (!Directory.Exists(gameRoot))
         {
@@ -1005,9 +1005,9 @@ public sealed class InstallEngine
     /// requirements during a switch; null installs all that apply.
     /// </summary>
     private void InstallExternal(string gameRoot, string externalArchives, string stagingRoot,
-        string backupRoot, InstallState state, IReadOnlySet<string> selectedComponentIds,
+        string backupRoot, InstallState state, ISet<string> selectedComponentIds,
         CancellationToken token, ref int copyCount, int injectFailureAfterCopies,
-        IReadOnlySet<string>? onlyRequirementIds = null, int? progressPercent = null)
+        ISet<string>? onlyRequirementIds = null, int? progressPercent = null)
     {
         foreach (var requirement in _ctx.ExternalRequirements.Requirements.Where(r =>
             (r.Required || r.AppliesToComponents.Any(selectedComponentIds.Contains)) &&

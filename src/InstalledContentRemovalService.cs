@@ -43,7 +43,7 @@ public sealed class InstalledContentRemovalService
 
         // Every space-separated token must appear somewhere in a group's metadata; order of tokens
         // does not matter.
-        var tokens = token.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var tokens = token.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var state = TryLoadState(gameRoot);
         var actual = EnumerateDataFiles(dataRoot);
         var actualByPath = actual.ToDictionary(file => file.RelativePath, StringComparer.OrdinalIgnoreCase);

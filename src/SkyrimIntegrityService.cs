@@ -58,7 +58,7 @@ namespace SolmeDor
             }
 
             // Settings warnings are applied after evaluation because they can only downgrade a
-            // Ready status to Yellow, never raise one.
+            // Green status to Yellow, never raise one.
             var result = SkyrimIntegrityEvaluator.Evaluate(_manifest, _ctx.Package.Game.RequiredOfficialFiles, inventory, normalizedRoot);
             ApplySettingsDiagnostics(result, settingsDiagnostics);
             result.Fingerprint = fingerprint;
@@ -239,8 +239,8 @@ namespace SolmeDor
                 result.Warnings.Add("Обнаружены признаки некорректного запуска Skyrim в обход Solrotor Extended Client.");
             }
 
-            // Only Ready is downgraded; a worse status from the evaluator is left as it is.
-            if (result.Status == SkyrimIntegrityStatus.Ready && result.Warnings.Count > 0)
+            // Only Green is downgraded; a worse status from the evaluator is left as it is.
+            if (result.Status == SkyrimIntegrityStatus.Green && result.Warnings.Count > 0)
             {
                 result.Status = SkyrimIntegrityStatus.Yellow;
             }

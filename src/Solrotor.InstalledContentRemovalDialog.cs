@@ -115,8 +115,7 @@ internal sealed class InstalledContentRemovalDialog : Form
             Font = UiTheme.CreateFont(UiFontRole.Body, 11, FontStyle.Regular),
             BackColor = UiTheme.Card,
             ForeColor = UiTheme.TextPrimary,
-            BorderStyle = BorderStyle.FixedSingle,
-            PlaceholderText = "Например: Serana Anew"
+            BorderStyle = BorderStyle.FixedSingle
         };
         var find = new OutlinedButton { Text = "НАЙТИ", Dock = DockStyle.Fill, Margin = new Padding(12, 0, 0, 0), Secondary = true };
         find.Click += (_, _) => Search();

@@ -41,11 +41,11 @@ internal sealed class ThemedCheckBox : CheckBox, IChoiceCard
     }
 
     /// <summary>
-    /// control: false asks for the tick-box style. The focus outline appears only when focused and
+    /// radio: false asks for the tick-box style. The focus outline appears only when focused and
     /// the system asks for focus cues.
     /// </summary>
     protected override void OnPaint(PaintEventArgs e) => visual.Paint(
-        e.Graphics, Text, Description, HasPreview, control: false, Focused && ShowFocusCues, EmphasizedText);
+        e.Graphics, Text, Description, HasPreview, radio: false, Focused && ShowFocusCues, EmphasizedText);
 
     protected override void Dispose(bool disposing)
     {

@@ -41,11 +41,11 @@ internal sealed class ThemedRadioButton : RadioButton, IChoiceCard
     }
 
     /// <summary>
-    /// control: true asks for the option-button style. The focus outline needs both focus and the
+    /// radio: true asks for the option-button style. The focus outline needs both focus and the
     /// system's focus-cue setting.
     /// </summary>
     protected override void OnPaint(PaintEventArgs e) => visual.Paint(
-        e.Graphics, Text, Description, HasPreview, control: true, Focused && ShowFocusCues, EmphasizedText);
+        e.Graphics, Text, Description, HasPreview, radio: true, Focused && ShowFocusCues, EmphasizedText);
 
     protected override void Dispose(bool disposing)
     {

@@ -193,7 +193,7 @@ internal sealed class UserModStore
                 // Removal rules may not target plugins and must list at least one accepted hash. A
                 // file that is already missing is accepted as removed.
                 if (ModPaths.Plugin(input.RelativePath) || input.RemoveExpectedHashes.Count == 0) throw new InvalidDataException("Недопустимое правило удаления: " + input.RelativePath);
-                foreach (var hash in input.RemoveExpectedHashes) CheckHash(hash);
+                foreach (var expected in input.RemoveExpectedHashes) CheckHash(expected);
                 if (current != null && !input.RemoveExpectedHashes.Contains(current, StringComparer.OrdinalIgnoreCase)) throw new InvalidOperationException("Удаляемый ресурс отличается от проверенной версии: " + input.RelativePath + ". Файл сохранён; установка остановлена.");
                 plan.Removals.Add(new() { Path = input.RelativePath, Hash = current }); continue;
             }

@@ -1,0 +1,81 @@
+namespace SolmeDor;
+
+/// <summary>What a cache move did and what the cache holds afterwards.</summary>
+public sealed class PackageCacheSummary
+{
+    public string CacheRoot { get; set; } = "";
+    public int MovedFiles { get; set; }
+    public long MovedBytes { get; set; }
+    public int FileCount { get; set; }
+    public long TotalBytes { get; set; }
+    public int UnusedVariantFiles { get; set; }
+    public List<string> Warnings { get; set; } = new();
+}
+
+/// <summary>
+/// The cache folder beside the client: installed archives move there from payload/ without a copy,
+/// sorted into installed-sources and unused-variants, so repair and option changes can unpack
+/// them again.
+/// </summary>
+public sealed class PackageCacheService
+{
+    private readonly PackageContext _ctx;
+
+    public PackageCacheService(PackageContext ctx) => _ctx = ctx;
+
+    /// <summary>
+    /// Moves each archive of the selection into installed-sources. With includeUnselected, every
+    /// other archive of the package moves into unused-variants; without it they stay where they are.
+    /// </summary>
+    public PackageCacheSummary MoveDisposableArchives(IEnumerable<string> selectedArchiveIds, bool includeUnselected)
+    {
+        var selected = selectedArchiveIds.ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var summary = new PackageCacheSummary { CacheRoot = PackageArchiveLocator.CacheRoot(_ctx) };
+        foreach (var archive in _ctx.Package.Archives)
+        {
+            var used = selected.Contains(archive.Id);
+            if (!used && !includeUnselected) continue;
+            var target = PackageArchiveLocator.CachedPath(_ctx, archive, used);
+            if (!PackageArchiveLocator.TryResolve(_ctx, archive, out var current, out _))
+            {
+                summary.Warnings.Add("Архив не найден ни в пакете, ни в cache: " + archive.File);
+                continue;
+            }
+            if (Path.GetFullPath(current).Equals(Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase)) continue;
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            var size = new FileInfo(current).Length;
+            if (File.Exists(target)) File.Delete(target);
+            File.Move(current, target);
+            summary.MovedFiles++;
+            summary.MovedBytes += size;
+        }
+        var (count, bytes) = GetUsage();
+        summary.FileCount = count;
+        summary.TotalBytes = bytes;
+        var unused = Path.Combine(summary.CacheRoot, PackageArchiveLocator.UnusedArchiveDirectoryName);
+        summary.UnusedVariantFiles = Directory.Exists(unused) ? Directory.EnumerateFiles(unused, "*", SearchOption.AllDirectories).Count() : 0;
+        return summary;
+    }
+
+    public (int FileCount, long TotalBytes) GetUsage()
+    {
+        var root = PackageArchiveLocator.CacheRoot(_ctx);
+        if (!Directory.Exists(root)) return (0, 0);
+        var files = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories).Select(path => new FileInfo(path)).ToList();
+        return (files.Count, files.Sum(file => file.Length));
+    }
+
+    /// <summary>Deletes the whole cache folder; the installed build itself is not touched.</summary>
+    public Task<OperationResult> ClearAsync() => Task.Run(() =>
+    {
+        var (count, bytes) = GetUsage();
+        var root = PackageArchiveLocator.CacheRoot(_ctx);
+        if (Directory.Exists(root)) Directory.Delete(root, true);
+        return new OperationResult
+        {
+            Operation = "clear-cache",
+            Success = true,
+            Messages = [$"Кэш очищен: удалено файлов {count:N0}, {bytes:N0} байт."]
+        };
+    });
+}

@@ -1,0 +1,34 @@
+using SolmeDor;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace SolmeDor.Tests;
+
+public class EngineTests
+{
+    private readonly ITestOutputHelper output;
+    public EngineTests(ITestOutputHelper output) => this.output = output;
+
+    internal static string AppRoot => AppDomain.CurrentDomain.BaseDirectory;
+
+    internal static string Sandbox(string name) =>
+        Path.Combine(Path.GetTempPath(), "solmedor-self-test", name + "-" + Guid.NewGuid().ToString("N"));
+
+    private void AssertReport(SelfTestReport report)
+    {
+        foreach (var test in report.Tests) output.WriteLine($"{(test.Passed ? "PASS" : "FAIL")} {test.Name} {test.Detail}");
+        Assert.True(report.Success, string.Join("; ", report.Tests.Where(t => !t.Passed).Select(t => t.Name + ": " + t.Detail)));
+    }
+
+    [Fact]
+    public async Task Mini_package_installs_verifies_repairs_and_uninstalls_through_7z()
+    {
+        AssertReport(await SelfTestRunner.RunMiniAsync(AppRoot, Sandbox("mini")));
+    }
+
+    [Fact]
+    public async Task Option_switch_moves_layers_between_cache_buckets_and_keeps_user_winner()
+    {
+        AssertReport(await SelfTestRunner.RunOptionLayerSwitchAsync(AppRoot, Sandbox("option-switch")));
+    }
+}
