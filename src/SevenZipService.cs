@@ -129,7 +129,7 @@ public sealed class SevenZipService
         catch
         {
             // A consumer that fails or cancels stops the program too, so no extraction goes on.
-            try { process.Kill(); } catch (InvalidOperationException) { }
+            try { if (!process.HasExited) process.Kill(); } catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception) { }
             throw;
         }
         process.WaitForExit();

@@ -30,7 +30,7 @@ internal static class VerifiedStreamSelfTestRunner
             // runtime text file, so each is streamed and verified.
             var payload = new Dictionary<string, byte[]> { ["textures/а.dds"] = [1, 2, 3, 4], ["textures/z.dds"] = Enumerable.Range(0, 10_000).Select(n => (byte)n).ToArray(), ["textures/empty.dds"] = [], ["interface/translations/example_russian.txt"] = "$Key\tПроверка\n"u8.ToArray() };
             foreach (var item in payload) { var path = Path.Combine(source, "Data", item.Key); Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllBytes(path, item.Value); }
-            var manifest = new { version = 1, entries = payload.Select(r => new { path = "Data/" + r.Key, size = r.Value.Length, sha256 = Hashing.Sha256(Path.Combine(source, "Data", r.Key)) }).ToList() };
+            var manifest = new { version = 1, entries = payload.Select(r => new { relativePath = "Data/" + r.Key, size = r.Value.Length, sha256 = Hashing.Sha256(Path.Combine(source, "Data", r.Key)) }).ToList() };
             var manifestPath = Path.Combine(source, "SOLROTOR-FLORA-1.1-MANIFEST.json");
             File.WriteAllText(manifestPath, JsonSerializer.Serialize(manifest));
             var validArchive = Path.Combine(root, "valid.7z"); seven.Create(validArchive, source, "Data", "SOLROTOR-FLORA-1.1-MANIFEST.json");
