@@ -114,4 +114,55 @@ public class JobTests : IClassFixture<MiniPackage>
         Assert.False(result.Success);
         Assert.Contains(result.Changed, message => message.Contains(context.Package.Archives[0].File));
     }
+
+    [Fact]
+    public async Task Installed_content_is_found_by_its_source_and_removed()
+    {
+        var (engine, context, game, profile, docs) = package.Install();
+        foreach (var file in context.Files.Where(f => f.ArchiveId == "mini")) file.Source = "Mini Core Mod";
+        var service = new InstalledContentRemovalService(context, engine);
+        Assert.Throws<ArgumentException>(() => service.Search(game, "Mi"));
+        var group = Assert.Single(service.Search(game, "core mod"));
+        Assert.Contains(group.Files, file => file.RelativePath.Replace('\\', '/') == "nested/b.txt");
+        var result = await service.RemoveForTestAsync(game, docs, profile, [group]);
+        Assert.True(result.Success, string.Join("; ", result.Messages));
+        Assert.False(File.Exists(Path.Combine(game, "Data", "a.txt")));
+        Assert.Empty(service.Search(game, "core mod"));
+    }
+
+    [Fact]
+    public void Fomod_choice_installs_the_chosen_variant_and_restores_saved_answers()
+    {
+        var (_, context, game, profile, _) = package.Install();
+        var source = Path.Combine(Path.GetDirectoryName(game)!, "fomod-source");
+        void Write(string relative, string text) { var path = Path.Combine(source, relative); Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllText(path, text); }
+        Write("fomod/ModuleConfig.xml", """
+            <config><moduleName>Variant Mod</moduleName><installSteps order="Explicit"><installStep name="Body">
+            <optionalFileGroups order="Explicit"><group name="Variant" type="SelectExactlyOne"><plugins order="Explicit">
+            <plugin name="A"><description>a</description><files><file source="a/variant.txt" destination="textures/variant.txt"/></files><typeDescriptor><type name="Recommended"/></typeDescriptor></plugin>
+            <plugin name="B"><description>b</description><files><file source="b/variant.txt" destination="textures/variant.txt"/></files><typeDescriptor><type name="Optional"/></typeDescriptor></plugin>
+            </plugins></group></optionalFileGroups></installStep></installSteps></config>
+            """);
+        Write("a/variant.txt", "A"); Write("b/variant.txt", "B");
+        var archivePath = Path.Combine(Path.GetDirectoryName(game)!, "variant-mod.7z");
+        new SevenZipService(context.SevenZipPath).Create(archivePath, source, "fomod/ModuleConfig.xml", "a/variant.txt", "b/variant.txt");
+        using var archive = new ModArchive(archivePath, context.SevenZipPath, Path.GetDirectoryName(game));
+        var document = new FomodDocument(archive, Assert.Single(archive.Installers));
+        var session = new FomodSession(document, new FomodEnvironment(game, profile));
+        var group = document.Steps[0].Groups[0];
+        Assert.Equal([group.Options[0].Id], session.Selected);
+        session.Choose(group, group.Options[1], true);
+        Assert.Equal([group.Options[1].Id], session.Selected);
+        Assert.True(session.StepValid(document.Steps[0]));
+
+        var store = new UserModStore(context, game, profile);
+        var plan = store.Analyze(document.Name, document.Identity, archive.Fingerprint, document.ResolveFiles(session), "Separate", null, document.ConfigHash, session.Selected);
+        Assert.True(store.Apply(plan, 0).Success);
+        Assert.Equal("B", File.ReadAllText(Path.Combine(game, "Data", "textures", "variant.txt")));
+
+        var saved = new UserModStore(context, game, profile).Registry.Mods.Single();
+        var restored = new FomodSession(document, new FomodEnvironment(game, profile));
+        restored.Restore(saved.ConfigHash, saved.FomodSelections);
+        Assert.Equal([group.Options[1].Id], restored.Selected);
+    }
 }
