@@ -99,8 +99,7 @@ public static class ArchitectureFlowSelfTestRunner
                 selection,
                 profileRoot,
                 documentsRoot,
-                backup: true,
-                replaceMode: ReplaceConflictMode.Skip).GetAwaiter().GetResult();
+                skipProcessCheck: true).GetAwaiter().GetResult();
             Add("Install устанавливает manifest-файл",
                 install.Success && File.ReadAllText(overwriteTarget, Encoding.UTF8) == "PACK V1");
             var appliedArchive = context.Package.Archives.Single(archive =>
@@ -109,10 +108,10 @@ public static class ArchitectureFlowSelfTestRunner
                 archive.Id.Equals("test-unused", StringComparison.OrdinalIgnoreCase));
             var appliedArchivePath = SafePaths.UnderRoot(context.Root, appliedArchive.File);
             var unusedArchivePath = SafePaths.UnderRoot(context.Root, unusedArchive.File);
-            // The applied archive may be found under an older cache name, so resolveLegacy is true
-            // for it. The unused archive only exists under the current naming.
-            var cachedAppliedArchive = PackageArchiveLocator.CachedPath(context, appliedArchive, resolveLegacy: true);
-            var cachedUnusedArchive = PackageArchiveLocator.CachedPath(context, unusedArchive, resolveLegacy: false);
+            // The applied archive is looked for among the installed sources, the unused one among
+            // the unused variants.
+            var cachedAppliedArchive = PackageArchiveLocator.CachedPath(context, appliedArchive, usedForInstallation: true);
+            var cachedUnusedArchive = PackageArchiveLocator.CachedPath(context, unusedArchive, usedForInstallation: false);
             // Two archives moved to the cache, one of them the unused variant, and neither
             // original is left in payload. This shows the archives are moved, not copied.
             Add("После install архивы перемещаются в cache без дублирования",
@@ -661,7 +660,7 @@ public static class ArchitectureFlowSelfTestRunner
                     gameRoot,
                     documentsRoot,
                     profileRoot,
-                    backup: true)
+                    skipProcessCheck: true)
                 .GetAwaiter().GetResult();
             Add("Удалить сборку оставляет Data существующей, но полностью пустой",
                 fullUninstall.Success
@@ -698,8 +697,7 @@ public static class ArchitectureFlowSelfTestRunner
                     selection,
                     profileRoot,
                     documentsRoot,
-                    backup: true,
-                    replaceMode: ReplaceConflictMode.Skip)
+                    skipProcessCheck: true)
                 .GetAwaiter().GetResult();
             var noRetentionState = ReadState(engine.StatePath(gameRoot));
             var noRetentionRoot = Path.Combine(
@@ -730,7 +728,7 @@ public static class ArchitectureFlowSelfTestRunner
                     gameRoot,
                     documentsRoot,
                     profileRoot,
-                    backup: true)
+                    skipProcessCheck: true)
                 .GetAwaiter().GetResult();
             Add("Install без постоянных копий → Uninstall работает",
                 noRetentionInstall.Success
@@ -806,8 +804,7 @@ public static class ArchitectureFlowSelfTestRunner
                         selection,
                         profileRoot,
                         documentsRoot,
-                        backup: true,
-                        replaceMode: ReplaceConflictMode.Skip)
+                        skipProcessCheck: true)
                     .GetAwaiter().GetResult().Success;
             }
             catch
@@ -826,7 +823,7 @@ public static class ArchitectureFlowSelfTestRunner
                         gameRoot,
                         documentsRoot,
                         profileRoot,
-                        backup: true)
+                        skipProcessCheck: true)
                     .GetAwaiter().GetResult();
             }
             singlePassArchive.Sha256 = originalArchiveHash;

@@ -2083,7 +2083,7 @@ public sealed class InstallEngine
     /// Checks package consistency without a game folder: archives, component links, manifest
     /// entries, plugin plans, option pages, reset actions and official files.
     /// </summary>
-    public static OperationResult VerifyPackage(PackageContext ctx, bool testArchiveContents = true)
+    public static OperationResult VerifyPackage(PackageContext ctx, bool includeArchiveHashes = true)
     {
         var result = new OperationResult { Operation = "verify-package", Success = true };
         var service = new SevenZipService(ctx.SevenZipPath);
@@ -2101,7 +2101,7 @@ public sealed class InstallEngine
             if (!PackageArchiveLocator.TryResolve(ctx, archive, out var path, out var fromCache))
             { result.Missing.Add("Отсутствует архив и его cache-копия: " + archive.File); continue; }
             // The structure mode compares only sizes, avoiding a full hash of each archive.
-            if (!testArchiveContents)
+            if (!includeArchiveHashes)
             {
                 if (new FileInfo(path).Length != archive.Size)
                     result.Changed.Add("Размер архива не совпадает: " + archive.File);

@@ -935,7 +935,7 @@ public sealed class InstallOptionsForm : Form
             // Releasing mouse capture and sending 0xA1 with wParam 2 tells Windows the press
             // landed on the caption, so the system runs its own window drag loop for the
             // borderless form.
-            SendMessage(Handle, 0xA1, new(2), nint.Zero);
+            SendMessage(Handle, 0xA1, 2, 0);
         }
     }
 

@@ -24,30 +24,36 @@ public sealed class PackageCacheService
     public PackageCacheService(PackageContext ctx) => _ctx = ctx;
 
     /// <summary>
-    /// Moves each archive of the selection into installed-sources. With includeUnselected, every
-    /// other archive of the package moves into unused-variants; without it they stay where they are.
+    /// Moves each archive of the selection into installed-sources and every other archive of the
+    /// package into unused-variants. An archive that cannot be moved throws when throwOnFailure is
+    /// set; otherwise it becomes a warning and the others still move.
     /// </summary>
-    public PackageCacheSummary MoveDisposableArchives(IEnumerable<string> selectedArchiveIds, bool includeUnselected)
+    public PackageCacheSummary MoveDisposableArchives(IEnumerable<string> selectedArchiveIds, bool throwOnFailure)
     {
         var selected = selectedArchiveIds.ToHashSet(StringComparer.OrdinalIgnoreCase);
         var summary = new PackageCacheSummary { CacheRoot = PackageArchiveLocator.CacheRoot(_ctx) };
         foreach (var archive in _ctx.Package.Archives)
         {
-            var used = selected.Contains(archive.Id);
-            if (!used && !includeUnselected) continue;
-            var target = PackageArchiveLocator.CachedPath(_ctx, archive, used);
-            if (!PackageArchiveLocator.TryResolve(_ctx, archive, out var current, out _))
+            try
             {
-                summary.Warnings.Add("Архив не найден ни в пакете, ни в cache: " + archive.File);
-                continue;
+                var target = PackageArchiveLocator.CachedPath(_ctx, archive, selected.Contains(archive.Id));
+                if (!PackageArchiveLocator.TryResolve(_ctx, archive, out var current, out _))
+                {
+                    summary.Warnings.Add("Архив не найден ни в пакете, ни в cache: " + archive.File);
+                    continue;
+                }
+                if (Path.GetFullPath(current).Equals(Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase)) continue;
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                var size = new FileInfo(current).Length;
+                if (File.Exists(target)) File.Delete(target);
+                File.Move(current, target);
+                summary.MovedFiles++;
+                summary.MovedBytes += size;
             }
-            if (Path.GetFullPath(current).Equals(Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase)) continue;
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            var size = new FileInfo(current).Length;
-            if (File.Exists(target)) File.Delete(target);
-            File.Move(current, target);
-            summary.MovedFiles++;
-            summary.MovedBytes += size;
+            catch (Exception ex) when (!throwOnFailure && ex is IOException or UnauthorizedAccessException)
+            {
+                summary.Warnings.Add("Архив не перемещён в cache: " + archive.File + ": " + ex.Message);
+            }
         }
         var (count, bytes) = GetUsage();
         summary.FileCount = count;

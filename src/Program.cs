@@ -193,8 +193,8 @@ internal static class Program
                         selectedState.SelectedComponents,
                         capturedCustomSelection,
                         capturedArchive,
-                        includeFreshOptionRuns: false,
-                        includeCleanInstall: false)
+                        runRepairTests: false,
+                        verifyPackageArchives: false)
                     .GetAwaiter().GetResult();
                 Environment.ExitCode = report.Success ? 0 : 3;
                 return;
@@ -219,8 +219,8 @@ internal static class Program
                         ordinarySelection,
                         customSelection,
                         null,
-                        includeFreshOptionRuns: false,
-                        includeCleanInstall: false)
+                        runRepairTests: false,
+                        verifyPackageArchives: false)
                     .GetAwaiter().GetResult();
                 Environment.ExitCode = report.Success ? 0 : 14;
                 return;
@@ -240,7 +240,7 @@ internal static class Program
             {
                 // The two verify modes differ only in includeArchive and exit code: 4 means the
                 // package including its archive failed, 5 means the manifests alone failed.
-                OperationResult result = InstallEngine.VerifyPackage(PackageContext.Load(appRoot), includeArchive: true);
+                OperationResult result = InstallEngine.VerifyPackage(PackageContext.Load(appRoot), includeArchiveHashes: true);
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(args[1]))!);
                 // The raw argument is written here, not the full path; both refer to the same file
                 // relative to the current directory.
@@ -251,7 +251,7 @@ internal static class Program
 
             if (args.Length >= 2 && args[0].Equals("--verify-manifests", StringComparison.OrdinalIgnoreCase))
             {
-                OperationResult result = InstallEngine.VerifyPackage(PackageContext.Load(appRoot), includeArchive: false);
+                OperationResult result = InstallEngine.VerifyPackage(PackageContext.Load(appRoot), includeArchiveHashes: false);
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(args[1]))!);
                 File.WriteAllText(args[1], JsonSerializer.Serialize(result, JsonSupport.Options), new UTF8Encoding(false));
                 Environment.ExitCode = result.Success ? 0 : 5;

@@ -19,7 +19,7 @@ namespace SolmeDor
         /// </summary>
         internal static void Capture(string applicationRoot, string screen, string outputPath)
         {
-            using var form = new MainForm(PackageContext.Load(applicationRoot), debugGallery: false);
+            using var form = new MainForm(PackageContext.Load(applicationRoot), persistSettings: false);
             form.Show();
             // Pumping the message loop lets the shown form finish its first layout and paint
             // before anything is captured.
