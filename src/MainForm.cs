@@ -779,7 +779,7 @@ public sealed class MainForm : Form
         var result = await Run(() => _engine.InstallAsync(exactGameRoot, _ctx.Root, _pendingSelection, ProfileRoot, DocumentsRoot, false), showCompletionDialog: true);
         if (result?.Success == true)
         {
-            string originalClientPath = Environment.ProcessPath ?? Path.Combine(_ctx.Root, "SolmeDor.exe");
+            string originalClientPath = Application.ExecutablePath ?? Path.Combine(_ctx.Root, "SolmeDor.exe");
             string stableClientPath = ClientLifecycleService.PromoteInstaller(_ctx.Root, originalClientPath);
             EnsureQuickLaunchRegistration(exactGameRoot, showError: true, clientPath: stableClientPath);
             UninstallRegistrationService.Register(stableClientPath, _ctx.Root);
@@ -1199,7 +1199,7 @@ public sealed class MainForm : Form
         {
             string fallbackClientPath = ClientLifecycleService.InstalledClientPath(_ctx.Root);
             string resolvedClientPath = clientPath ?? (File.Exists(fallbackClientPath)
-                ? fallbackClientPath : Environment.ProcessPath ?? fallbackClientPath);
+                ? fallbackClientPath : Application.ExecutablePath ?? fallbackClientPath);
             var registration = QuickLaunchService.RegisterVerifiedInstallation(
                 _engine.StatePath(gameRoot), gameRoot, _ctx.Package.PackId, _ctx.Package.BuildId, resolvedClientPath);
             AppendLog("Ярлык быстрого запуска готов: " + registration.DesktopShortcutPath);
@@ -1313,7 +1313,7 @@ public sealed class MainForm : Form
         }
         if (!string.IsNullOrWhiteSpace(_clientToActivateOnClose) && File.Exists(_clientToActivateOnClose))
         {
-            string temporaryClientPath = Environment.ProcessPath
+            string temporaryClientPath = Application.ExecutablePath
                 ?? Path.Combine(_ctx.Root, "SolmeDor.exe");
             Process.Start(new ProcessStartInfo(_clientToActivateOnClose)
             {
@@ -1479,7 +1479,7 @@ public sealed class MainForm : Form
     }
     private void SetIcon()
     {
-        string executablePath = Environment.ProcessPath;
+        string executablePath = Application.ExecutablePath;
         if (string.IsNullOrWhiteSpace(executablePath)) return;
         using var icon = System.Drawing.Icon.ExtractAssociatedIcon(executablePath);
         if (icon is not null) Icon = (System.Drawing.Icon)icon.Clone();

@@ -36,7 +36,7 @@ internal static class Program
                 // client path is used instead.
                 if (!ClientLifecycleService.TryDeleteFormerInstaller(
                         args[1],
-                        Environment.ProcessPath ?? ClientLifecycleService.InstalledClientPath(appRoot),
+                        Application.ExecutablePath ?? ClientLifecycleService.InstalledClientPath(appRoot),
                         processId,
                         out string cleanupError))
                     StartupLog.Write(startupLog, $"Не удалось удалить старый SolmeDor.exe: {cleanupError}");
@@ -73,7 +73,7 @@ internal static class Program
                     {
                         // The working directory is set to the application root so the restarted
                         // process resolves relative files the same way as this one.
-                        Process.Start(new ProcessStartInfo(Environment.ProcessPath ?? Path.Combine(appRoot, "Solrotor Client.exe")) { WorkingDirectory = appRoot, UseShellExecute = true });
+                        Process.Start(new ProcessStartInfo(Application.ExecutablePath ?? Path.Combine(appRoot, "Solrotor Client.exe")) { WorkingDirectory = appRoot, UseShellExecute = true });
                     }
                     catch (Exception exception)
                     {
