@@ -55,21 +55,25 @@ public sealed class PackageCacheService
                 summary.Warnings.Add("Архив не перемещён в cache: " + archive.File + ": " + ex.Message);
             }
         }
-        var (count, bytes) = GetUsage();
-        summary.FileCount = count;
-        summary.TotalBytes = bytes;
-        var unused = Path.Combine(summary.CacheRoot, PackageArchiveLocator.UnusedArchiveDirectoryName);
-        summary.UnusedVariantFiles = Directory.Exists(unused) ? Directory.EnumerateFiles(unused, "*", SearchOption.AllDirectories).Count() : 0;
+        // The summary counts the archives in the two buckets; backups elsewhere in the cache are not archives.
+        var used = Files(Path.Combine(summary.CacheRoot, PackageArchiveLocator.UsedArchiveDirectoryName));
+        var unused = Files(Path.Combine(summary.CacheRoot, PackageArchiveLocator.UnusedArchiveDirectoryName));
+        summary.FileCount = used.Count + unused.Count;
+        summary.TotalBytes = used.Concat(unused).Sum(file => file.Length);
+        summary.UnusedVariantFiles = unused.Count;
         return summary;
     }
 
+    /// <summary>Every file in the cache folder, archives and backups alike.</summary>
     public (int FileCount, long TotalBytes) GetUsage()
     {
-        var root = PackageArchiveLocator.CacheRoot(_ctx);
-        if (!Directory.Exists(root)) return (0, 0);
-        var files = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories).Select(path => new FileInfo(path)).ToList();
+        var files = Files(PackageArchiveLocator.CacheRoot(_ctx));
         return (files.Count, files.Sum(file => file.Length));
     }
+
+    private static List<FileInfo> Files(string folder) => Directory.Exists(folder)
+        ? Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).Select(path => new FileInfo(path)).ToList()
+        : [];
 
     /// <summary>Deletes the whole cache folder; the installed build itself is not touched.</summary>
     public Task<OperationResult> ClearAsync() => Task.Run(() =>

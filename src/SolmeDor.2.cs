@@ -82,7 +82,7 @@ namespace SolmeDor
             var groups = ctx.UserOptions.Pages.SelectMany(p => p.EffectiveGroups()).ToDictionary(g => g.Id, StringComparer.OrdinalIgnoreCase);
             // A package without option questions has no answers to check;
             // its components only need to resolve.
-            if (groups.Count == 0 && selection.SingleChoices.Count == 0 && selection.MultipleChoices.Count == 0) { ComponentPlanner.Resolve(ctx.Package, selection.ComponentIds); return; }
+            if (groups.Count == 0) { ComponentPlanner.Resolve(ctx.Package, selection.ComponentIds); return; }
             foreach (var answer in selection.SingleChoices)
             {
                 if (!groups.TryGetValue(answer.Key, out var group) || group.SelectionMode.Equals("multiple", StringComparison.OrdinalIgnoreCase) || !group.Choices.Any(c => c.IsReady && c.Id.Equals(answer.Value, StringComparison.OrdinalIgnoreCase))) throw new InvalidDataException("Сохранён неизвестный вариант: " + answer.Key + "/" + answer.Value);
