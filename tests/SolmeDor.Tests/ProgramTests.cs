@@ -1,0 +1,71 @@
+using System.IO.Compression;
+using System.Reflection;
+using System.Text;
+using SolmeDor;
+using Xunit;
+
+namespace SolmeDor.Tests;
+
+/// <summary>Command-line modes started through Program's own dispatch, on the stand-in package beside the build.</summary>
+[Collection("program")]
+public class ProgramTests
+{
+    private static int Start(params string[] args)
+    {
+        var main = typeof(PackageContext).Assembly.GetType("SolmeDor.Program")!.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
+        try
+        {
+            Environment.ExitCode = 0;
+            main.Invoke(null, [args]);
+            return Environment.ExitCode;
+        }
+        finally { Environment.ExitCode = 0; }
+    }
+
+    private static string Report(string name) => Path.Combine(EngineTests.Sandbox("program"), name);
+
+    [Fact]
+    public void Package_and_manifest_verification_pass_on_the_stand_in_package()
+    {
+        var report = Report("verify-package.json");
+        Assert.Equal(0, Start("--verify-package", report));
+        Assert.Contains("\"success\": true", File.ReadAllText(report));
+        Assert.Equal(0, Start("--verify-manifests", Report("verify-manifests.json")));
+    }
+
+    [Fact]
+    public void Skyrim_integrity_check_reports_the_stand_in_game_and_exits_zero_unless_red()
+    {
+        var game = Path.Combine(EngineTests.Sandbox("program-game"), "game");
+        Directory.CreateDirectory(Path.Combine(game, "Data"));
+        File.Copy(Path.Combine(EngineTests.AppRoot, "sources", "skse64_loader.exe"), Path.Combine(game, "skse64_loader.exe"));
+        File.WriteAllText(Path.Combine(game, "SkyrimSE.exe"), "not the stand-in runtime");
+        var report = Report("integrity.json");
+        Assert.Equal(0, Start("--skyrim-integrity-check", game, report));
+        Assert.Contains("\"status\": 1", File.ReadAllText(report));
+    }
+
+    [Fact]
+    public void Runner_modes_write_passing_reports()
+    {
+        Assert.Equal(0, Start("--plugin-profile-test", Report("plugin-profile.json")));
+        Assert.Equal(0, Start("--adaptive-amulet-test", Report("amulet.json")));
+        Assert.Equal(0, Start("--self-test", EngineTests.Sandbox("program-mini")));
+    }
+
+    [Fact]
+    public void Update_package_mode_fails_with_twelve_when_the_manifest_hash_is_wrong()
+    {
+        var folder = EngineTests.Sandbox("program-update");
+        Directory.CreateDirectory(folder);
+        var zip = Path.Combine(folder, "hotfix.zip");
+        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+        {
+            void Entry(string name, string text) { using var writer = new StreamWriter(archive.CreateEntry(name).Open(), new UTF8Encoding(false)); writer.Write(text); }
+            Entry("solrotor-update.json", "{\"formatVersion\":1,\"packageId\":\"solrotor-stand-in\",\"version\":\"3.1.1\",\"files\":[{\"targetRoot\":\"Data\",\"relativePath\":\"fix.txt\",\"size\":5,\"sha256\":\"" + new string('0', 64) + "\"}]}");
+            Entry("Data/fix.txt", "fixed");
+        }
+        Assert.Equal(12, Start("--update-package-test", zip, Path.Combine(folder, "report.json")));
+        Assert.True(File.Exists(Path.Combine(folder, "report.json")));
+    }
+}
