@@ -11,7 +11,7 @@ internal sealed class SolrotorDialog : ModDialog
         {
             Text = message, Multiline = true, ReadOnly = true, BorderStyle = BorderStyle.None, Dock = DockStyle.Fill,
             BackColor = UiTheme.Surface, ForeColor = UiTheme.TextSecondary, Font = UiTheme.CreateFont(UiFontRole.Body, 12),
-            ScrollBars = ScrollBars.Vertical, TabStop = false
+            ScrollBars = message.Split('\n').Length > 14 ? ScrollBars.Vertical : ScrollBars.None, TabStop = false
         };
         Body.Controls.Add(text);
         var confirm = Button(confirmText, () => { DialogResult = DialogResult.OK; Close(); }, 220);
