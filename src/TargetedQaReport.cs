@@ -4,7 +4,6 @@ namespace SolmeDor;
 public sealed class TargetedQaReport
 {
     public string ApplicationRoot { get; set; } = "";
-    public DateTimeOffset StartedAt { get; set; } = DateTimeOffset.UtcNow;
     public DateTimeOffset CompletedAt { get; set; }
     public bool Success { get; set; }
     public List<TargetedQaCheck> Checks { get; set; } = new();
