@@ -68,4 +68,23 @@ public class ProgramTests
         Assert.Equal(12, Start("--update-package-test", zip, Path.Combine(folder, "report.json")));
         Assert.True(File.Exists(Path.Combine(folder, "report.json")));
     }
+
+    [Fact]
+    public void Delete_update_mode_retires_an_obsolete_file_named_by_a_format_four_package()
+    {
+        var folder = EngineTests.Sandbox("program-delete");
+        Directory.CreateDirectory(folder);
+        var zip = Path.Combine(folder, "delete.zip");
+        string Sha(string text) => BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "");
+        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+        {
+            void Entry(string name, string text) { using var writer = new StreamWriter(archive.CreateEntry(name).Open(), new UTF8Encoding(false)); writer.Write(text); }
+            Entry("solrotor-update.json", "{\"formatVersion\":4,\"packageId\":\"solrotor-stand-in\",\"version\":\"3.1.0-delete\",\"files\":[{\"targetRoot\":\"Data\",\"relativePath\":\"fix.txt\",\"size\":5,\"sha256\":\"" + Sha("fixed")
+                + "\"}],\"deleteFiles\":[{\"targetRoot\":\"Data\",\"relativePath\":\"meshes\\\\old.txt\",\"expectedSha256\":\"" + Sha("obsolete") + "\"}]}");
+            Entry("Data/fix.txt", "fixed");
+        }
+        var report = Path.Combine(folder, "report.json");
+        Assert.Equal(0, Start("--delete-update-test", zip, report));
+        Assert.Contains("Obsolete file is removed", File.ReadAllText(report));
+    }
 }
