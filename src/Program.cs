@@ -238,7 +238,7 @@ internal static class Program
 
             if (args.Length >= 2 && args[0].Equals("--verify-package", StringComparison.OrdinalIgnoreCase))
             {
-                // The two verify modes differ only in includeArchive and exit code: 4 means the
+                // The two verify modes differ only in includeArchiveHashes and exit code: 4 means the
                 // package including its archive failed, 5 means the manifests alone failed.
                 OperationResult result = InstallEngine.VerifyPackage(PackageContext.Load(appRoot), includeArchiveHashes: true);
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(args[1]))!);
