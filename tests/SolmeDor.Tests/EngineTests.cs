@@ -4,10 +4,12 @@ using Xunit.Abstractions;
 
 namespace SolmeDor.Tests;
 
+[Collection("mini")]
 public class EngineTests
 {
     private readonly ITestOutputHelper output;
-    public EngineTests(ITestOutputHelper output) => this.output = output;
+    private readonly MiniPackage package;
+    public EngineTests(ITestOutputHelper output, MiniPackage package) { this.output = output; this.package = package; }
 
     internal static string AppRoot => AppDomain.CurrentDomain.BaseDirectory;
 
@@ -21,9 +23,9 @@ public class EngineTests
     }
 
     [Fact]
-    public async Task Mini_package_installs_verifies_repairs_and_uninstalls_through_7z()
+    public void Mini_package_installs_verifies_repairs_and_uninstalls_through_7z()
     {
-        AssertReport(await SelfTestRunner.RunMiniAsync(AppRoot, Sandbox("mini")));
+        AssertReport(package.Report);
     }
 
     [Fact]

@@ -13,10 +13,13 @@ public sealed class MiniPackage
     public string Root => Path.Combine(Sandbox, "fixture");
     public string External => Path.Combine(Sandbox, "ExternalArchives");
 
+    /// <summary>The mini runner's own report on the run that made the package.</summary>
+    public SelfTestReport Report { get; }
+
     public MiniPackage()
     {
         Sandbox = EngineTests.Sandbox("mini-fixture");
-        SelfTestRunner.RunMiniAsync(EngineTests.AppRoot, Sandbox).GetAwaiter().GetResult();
+        Report = SelfTestRunner.RunMiniAsync(EngineTests.AppRoot, Sandbox).GetAwaiter().GetResult();
     }
 
     /// <summary>A fresh game folder with the mini package installed.</summary>
@@ -36,7 +39,13 @@ public sealed class MiniPackage
     }
 }
 
-public class JobTests : IClassFixture<MiniPackage>
+[CollectionDefinition("mini")]
+public class MiniCollection : ICollectionFixture<MiniPackage>
+{
+}
+
+[Collection("mini")]
+public class JobTests
 {
     private readonly MiniPackage package;
     public JobTests(MiniPackage package) => this.package = package;

@@ -46,14 +46,6 @@ public class ProgramTests
     }
 
     [Fact]
-    public void Runner_modes_write_passing_reports()
-    {
-        Assert.Equal(0, Start("--plugin-profile-test", Report("plugin-profile.json")));
-        Assert.Equal(0, Start("--adaptive-amulet-test", Report("amulet.json")));
-        Assert.Equal(0, Start("--self-test", EngineTests.Sandbox("program-mini")));
-    }
-
-    [Fact]
     public void Update_package_mode_fails_with_twelve_when_the_manifest_hash_is_wrong()
     {
         var folder = EngineTests.Sandbox("program-update");

@@ -4,7 +4,8 @@ using Xunit;
 
 namespace SolmeDor.Tests;
 
-public class SkyrimTests : IClassFixture<MiniPackage>
+[Collection("mini")]
+public class SkyrimTests
 {
     private readonly MiniPackage package;
     public SkyrimTests(MiniPackage package) => this.package = package;
