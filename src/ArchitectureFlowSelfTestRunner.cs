@@ -157,11 +157,11 @@ public static class ArchitectureFlowSelfTestRunner
             var desktopRoot = Path.Combine(shortcutRoot, "desktop");
             var startMenuRoot = Path.Combine(shortcutRoot, "start-menu");
             var registrationPath = Path.Combine(shortcutRoot, "launcher-state.json");
-            // The launcher file name carries the client version. A later check expects the
+            // The launcher has the installed client's name. A later check expects the
             // promoted installer to have this same name.
             var expectedLauncher = Path.Combine(
                 packageRoot,
-                "Solrotor Client 0.4.9.4.exe");
+                ClientLifecycleService.InstalledClientFileName);
             Directory.CreateDirectory(desktopRoot);
             Directory.CreateDirectory(startMenuRoot);
             // The launcher is only a text file. Registration needs a path to point the shortcut
@@ -253,7 +253,7 @@ public static class ArchitectureFlowSelfTestRunner
                 originalDownloadedInstaller);
             Add("После install инсталлятор становится Solrotor Client 0.4.9.4",
                 Path.GetFileName(promotedClient).Equals(
-                    "Solrotor Client 0.4.9.4.exe",
+                    ClientLifecycleService.InstalledClientFileName,
                     StringComparison.OrdinalIgnoreCase)
                 && File.ReadAllText(promotedClient, Encoding.UTF8) == "CLIENT 0.4.9.4"
                 && ClientLifecycleService.IsSafePackageRootForRemoval(extendedRoot));

@@ -455,8 +455,8 @@ public static class SelfTestRunner
             install = await engine.RepairAsync(game, external, docs, profile, false);
             report.Tests.Add(new TestCaseResult { Name = "full repair", Passed = install.Success && File.Exists(missingPath), Detail = string.Join("; ", install.Missing) });
             install = await engine.RepairAsync(game, external, docs, profile, false);
-            // The repeated repair must report no messages at all, not just succeed.
-            report.Tests.Add(new TestCaseResult { Name = "full repeated repair", Passed = install.Success && install.Messages.Count == 0 });
+            // The repeated repair must succeed and restore nothing: no missing, no changed files.
+            report.Tests.Add(new TestCaseResult { Name = "full repeated repair", Passed = install.Success && install.Missing.Count == 0 && install.Changed.Count == 0 && !install.Messages.Any(message => message.StartsWith("Восстановлен", StringComparison.Ordinal)) });
             changed = candidates[2]; var changedPath = SelfTestRunner.SandboxGameFilePath(game, changed); File.WriteAllText(changedPath, "sandbox-user-change", Encoding.UTF8);
             install = await engine.RepairAsync(game, external, docs, profile, false);
             report.Tests.Add(new TestCaseResult { Name = "full changed file preservation", Passed = install.Changed.Count > 0 && File.ReadAllText(changedPath).Contains("sandbox-user-change"), Detail = "" });

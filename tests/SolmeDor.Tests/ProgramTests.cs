@@ -34,6 +34,14 @@ public class ProgramTests
     }
 
     [Fact]
+    public void Full_sandbox_mode_installs_verifies_and_repairs_the_stand_in_package()
+    {
+        var output = EngineTests.Sandbox("program-sandbox");
+        Assert.Equal(0, Start("--full-sandbox-test", output, Path.Combine(EngineTests.AppRoot, "sources")));
+        Assert.Contains("full repeated repair", File.ReadAllText(Path.Combine(output, "full-sandbox-report.json")));
+    }
+
+    [Fact]
     public void Skyrim_integrity_check_reports_the_stand_in_game_and_exits_zero_unless_red()
     {
         var game = Path.Combine(EngineTests.Sandbox("program-game"), "game");
