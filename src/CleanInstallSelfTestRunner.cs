@@ -60,7 +60,7 @@ public static class CleanInstallSelfTestRunner
         File.WriteAllText(reportPath,JsonSerializer.Serialize(new{success,tests,installation,verification,error,manifestSha256=manifestHash,solmeDorSha256=Hashing.Sha256(Application.ExecutablePath),iniMerges=ctx.Package.IniMerges,changesVanilla=false,changesSkyrimPrefs=true,changesPageFile=false,changesNtfs=false,changesGroundConstantLod=false},new JsonSerializerOptions(JsonSupport.Options){WriteIndented=true}));
         return success;
     }
-    static string? ReadIni(string ini,string section,string key)
+    internal static string? ReadIni(string ini,string section,string key)
     {
         string? current=null,value=null;
         // The last matching key in the section wins. Keys outside a section are never matched,

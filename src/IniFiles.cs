@@ -5,20 +5,8 @@ namespace SolmeDor;
 internal static class IniFiles
 {
     /// <summary>The value of a key in a section, or null when the file, section or key is missing. The last occurrence wins.</summary>
-    internal static string? Read(string path, string section, string key)
-    {
-        if (!File.Exists(path)) return null;
-        string? current = null, value = null;
-        foreach (var line in File.ReadAllLines(path).Select(l => l.Trim()))
-        {
-            if (line.StartsWith("[") && line.EndsWith("]")) { current = line[1..^1].Trim(); continue; }
-            var separator = line.IndexOf('=');
-            if (separator > 0 && !line.StartsWith(";") && section.Equals(current, StringComparison.OrdinalIgnoreCase)
-                && line[..separator].Trim().Equals(key, StringComparison.OrdinalIgnoreCase))
-                value = line[(separator + 1)..].Trim();
-        }
-        return value;
-    }
+    internal static string? Read(string path, string section, string key) =>
+        File.Exists(path) ? CleanInstallSelfTestRunner.ReadIni(File.ReadAllText(path), section, key) : null;
 
     /// <summary>
     /// Sets the given keys in place: an existing key keeps its line position, a missing key is

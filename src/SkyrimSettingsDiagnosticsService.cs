@@ -139,9 +139,5 @@ public sealed class SkyrimSettingsDiagnosticsService
 
     private static string SnapshotKey(SkyrimManagedIniRule rule) => rule.File + "|" + rule.Section + "|" + rule.Key;
 
-    private static string Sha256Text(string text)
-    {
-        using var sha = SHA256.Create();
-        return Convert.ToHexString(sha.ComputeHash(Encoding.UTF8.GetBytes(text)));
-    }
+    private static string Sha256Text(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 }
