@@ -8,9 +8,13 @@ public static class GameplayPathSelection
 {
     public const string Vanilla = "vanilla";
 
-    /// <summary>A path can be picked unless it is already the only one chosen.</summary>
+    /// <summary>
+    /// Every path can be picked or cleared, except vanilla while it is the only one chosen: clearing
+    /// the last other path brings vanilla back instead.
+    /// </summary>
     public static bool CanSelect(IReadOnlyCollection<UserOptionChoice> selected, string choiceId) =>
-        !(selected.Count == 1 && selected.First().Id.Equals(choiceId, StringComparison.OrdinalIgnoreCase));
+        !(choiceId.Equals(Vanilla, StringComparison.OrdinalIgnoreCase) && selected.Count == 1
+          && selected.First().Id.Equals(Vanilla, StringComparison.OrdinalIgnoreCase));
 
     public static void Set(UserOptionGroup group, List<UserOptionChoice> selected, string choiceId, bool enabled)
     {

@@ -85,6 +85,24 @@ public class UserOptionsTests
     }
 }
 
+public class GameplayPathSelectionTests
+{
+    [Fact]
+    public void Vanilla_stands_alone_and_comes_back_when_the_last_path_is_cleared()
+    {
+        var group = new UserOptionGroup { Id = "gameplay-path", Choices = { new() { Id = "vanilla" }, new() { Id = "mage" } } };
+        var selected = new List<UserOptionChoice>();
+        GameplayPathSelection.Set(group, selected, "vanilla", true);
+        Assert.False(GameplayPathSelection.CanSelect(selected, "vanilla"));
+        GameplayPathSelection.Set(group, selected, "mage", true);
+        Assert.Equal(new[] { "mage" }, selected.Select(c => c.Id));
+        Assert.True(GameplayPathSelection.CanSelect(selected, "mage"));
+        GameplayPathSelection.Set(group, selected, "mage", false);
+        Assert.Equal(new[] { "vanilla" }, selected.Select(c => c.Id));
+        Assert.Throws<InvalidOperationException>(() => GameplayPathSelection.Validate(group.Choices));
+    }
+}
+
 public class SkyrimManagedSettingsRulesTests
 {
     [Fact]
