@@ -57,7 +57,7 @@ public static class CleanInstallSelfTestRunner
             success=true;
         }
         catch(Exception ex){error=ex.ToString();log.WriteLine(error);}
-        File.WriteAllText(reportPath,JsonSerializer.Serialize(new{success,tests,installation,verification,error,manifestSha256=manifestHash,solmeDorSha256=Hashing.Sha256(Application.ExecutablePath),iniMerges=ctx.Package.IniMerges,changesVanilla=false,changesSkyrimPrefs=true,changesPageFile=false,changesNtfs=false,changesGroundConstantLod=false},new JsonSerializerOptions(JsonSupport.Options){WriteIndented=true}));
+        File.WriteAllText(reportPath,JsonSerializer.Serialize(new{success,tests,installation,verification,error,manifestSha256=manifestHash,solmeDorSha256=Hashing.Sha256(Application.ExecutablePath),iniMerges=ctx.Package.IniMerges,changesVanilla=false,changesSkyrimPrefs=false,changesPageFile=false,changesNtfs=false,changesGroundConstantLod=false},new JsonSerializerOptions(JsonSupport.Options){WriteIndented=true}));
         return success;
     }
     internal static string? ReadIni(string ini,string section,string key)

@@ -62,7 +62,7 @@ public static class CompatibilityService
                 }
             }
         }
-        catch { }
+        catch (Exception ex) { res.Errors.Add("Не удалось прочитать SkyrimSE.exe: " + ex.Message); }
         res.Errors.Add("Требуется Skyrim версии 1.6.1170.");
         res.RuntimeStatus = "Требуется Skyrim версии 1.6.1170.";
         res.Success = false;

@@ -223,9 +223,9 @@ public static class CreationClubService {
 
             var result = new CreationClubFileRequirement();
             result.All.AddRange(all.OrderBy(name => name, StringComparer.OrdinalIgnoreCase));
-            // A name already required in All is dropped from Any so each plugin appears in exactly
-            // one list.
-            result.Any.AddRange(any.Where(name => !all.Contains(name)).OrderBy(name => name, StringComparer.OrdinalIgnoreCase));
+            // An at-least-one set that already holds a name required in All is met by All, so Any
+            // stays empty and each plugin appears in at most one list.
+            if (!any.Overlaps(all)) result.Any.AddRange(any.OrderBy(name => name, StringComparer.OrdinalIgnoreCase));
             return result;
         }
 

@@ -745,10 +745,12 @@ public sealed class InstallOptionsForm : Form
                 }
                 // Hidden groups are also disabled so they cannot be reached by keyboard while
                 // invisible.
-                control.Enabled = control.Visible = selected.Contains(group.EnabledWhenChoiceId!);
+                var shown = selected.Contains(group.EnabledWhenChoiceId!);
+                control.Enabled = control.Visible = shown;
                 // When a group is hidden its multiple choices are cleared so they do not reach the
-                // final selection, except for QuickLoot groups, which keep their ticks.
-                if (!control.Visible && !OptionalUiDefaults.IsQuickLoot(group)
+                // final selection, except for QuickLoot groups, which keep their ticks. The group's
+                // own state is read, since Visible stays false while a parent tab is not shown.
+                if (!shown && !OptionalUiDefaults.IsQuickLoot(group)
                     && _multiple.TryGetValue(group.Id, out var values))
                 {
                     values.Clear();

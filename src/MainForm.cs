@@ -361,7 +361,7 @@ public sealed class MainForm : Form
         _skyrimIntegrityStatus.Cursor = Cursors.Hand;
         _skyrimIntegrityStatus.Click += async (_, _) =>
         {
-            if (_lastSkyrimIntegrityResult is { } last)
+            if (!_operationRunning && _lastSkyrimIntegrityResult is { } last)
                 await ShowSkyrimDetailsWithRepairAsync(last);
         };
         panel.Controls.Add(_skyrimIntegrityStatus, 0, 0);
@@ -1120,7 +1120,10 @@ public sealed class MainForm : Form
         }
 
         string selectedGameRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(dialog.SelectedPath));
-        if (!TryValidateInstalledGameRoot(selectedGameRoot, out gameRoot, requireGameExecutable))
+        bool valid;
+        try { valid = TryValidateInstalledGameRoot(selectedGameRoot, out gameRoot, requireGameExecutable); }
+        catch { valid = false; }
+        if (!valid)
         {
             string executableRequirement = requireGameExecutable ? " и SkyrimSE.exe" : "";
             SolrotorDialog.Show(this, "Solrotor Client", "В выбранной папке нет действительного install-state Solrotor Client" + executableRequirement + ".");

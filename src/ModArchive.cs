@@ -105,9 +105,9 @@ return selected.Select(p=>new ModInput{RelativePath=ModPaths.Clean(p.Substring(p
 internal List<ModInput> PlainFilesVerifiedStream(string root,UserModStore store)
 {
  if(!CanStreamVerifiedPlain)throw new InvalidOperationException("В архиве нет полного манифеста FLORA.");
- // Unlike PlainFiles, an empty root is not treated specially here and becomes the prefix "/".
- root=ModPaths.Clean(root);var prefix=root+"/";
- var files=entries.Keys.Where(p=>p.StartsWith(prefix,StringComparison.OrdinalIgnoreCase)&&(!Companion(p)||RuntimeText(p[prefix.Length..]))).Select(p=>(Source:p,Relative:p[prefix.Length..])).ToList();
+ // As in PlainFiles, an empty root selects the whole archive, less the manifest itself.
+ root=ModPaths.Clean(root,true);var prefix=root.Length==0?"":root+"/";
+ var files=entries.Keys.Where(p=>p.StartsWith(prefix,StringComparison.OrdinalIgnoreCase)&&!p.Equals("SOLROTOR-FLORA-1.1-MANIFEST.json",StringComparison.OrdinalIgnoreCase)&&(!Companion(p)||RuntimeText(p[prefix.Length..]))).Select(p=>(Source:p,Relative:p[prefix.Length..])).ToList();
  return ResolvedFilesVerifiedStream(files,store);
 }
 internal List<ModInput> ResolvedFilesVerifiedStream(IReadOnlyList<(string Source,string Relative)> files,UserModStore store)

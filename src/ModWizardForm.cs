@@ -102,9 +102,9 @@ sealed class ModWizardForm : ModDialog
                     box.CheckedChanged+=(_,_)=>Changed(group,option,box.Checked);
                     card=box;
                 }
-                // Unlike the refresh in Changed, only exactly-one groups are locked here when they
-                // hold a Required option, so at-most-one groups can differ until the first change.
-                card.Enabled=type is not("NotUsable" or "Required") && group.Kind!="SelectAll"&&(!exactlyOne||!group.Options.Any(o=>session.Types[o.Id]=="Required"));
+                // As in the refresh in Changed, exactly-one and at-most-one groups are locked when
+                // they hold a Required option.
+                card.Enabled=type is not("NotUsable" or "Required") && group.Kind!="SelectAll"&&(group.Kind is not("SelectExactlyOne" or "SelectAtMostOne")||!group.Options.Any(o=>session.Types[o.Id]=="Required"));
                 cards[option.Id]=card;
                 if(option.Image.Length>0)
                 {

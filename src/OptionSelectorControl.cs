@@ -68,13 +68,16 @@ internal sealed class OptionSelectorControl : UserControl
         UserOptionChoice? selectedChoice = state.SelectedSingle(group.Id);
         // With no selection the index is -1, so both hints stay blank.
         int index = selectedChoice is null ? -1 : group.Choices.IndexOf(selectedChoice);
+        // Hints name what the arrows select: they step through ready choices only, and a selection
+        // that is not ready sits at -1 among them, as in MoveSelection.
+        List<UserOptionChoice> ready = group.Choices.Where(choice => choice.IsReady).ToList();
+        int readyIndex = selectedChoice is null ? -1 : ready.IndexOf(selectedChoice);
         selectedTitle.Text = selectedChoice?.DisplayName ?? "Вариант недоступен";
         selectedDescription.Text = selectedChoice?.Description ?? "";
         // Adding Count before the modulo keeps the index non-negative, so the hint wraps. With 4
-        // choices and index 0: (0 - 1 + 4) % 4 = 3. Hints are taken from all choices, ready or
-        // not.
-        previousHint.Text = index >= 0 && group.Choices.Count > 1 ? group.Choices[(index - 1 + group.Choices.Count) % group.Choices.Count].DisplayName : "";
-        nextHint.Text = index >= 0 && group.Choices.Count > 1 ? group.Choices[(index + 1) % group.Choices.Count].DisplayName : "";
+        // ready choices and index 0: (0 - 1 + 4) % 4 = 3.
+        previousHint.Text = index >= 0 && ready.Count > 1 ? ready[(readyIndex - 1 + ready.Count) % ready.Count].DisplayName : "";
+        nextHint.Text = index >= 0 && ready.Count > 1 ? ready[(readyIndex + 1) % ready.Count].DisplayName : "";
         // The arrows step only through ready choices, so one ready choice or fewer disables both.
         previousButton.Enabled = group.Choices.Count(choice => choice.IsReady) > 1;
         nextButton.Enabled = previousButton.Enabled;

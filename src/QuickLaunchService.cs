@@ -51,7 +51,7 @@ public static class QuickLaunchService
             throw new InvalidDataException("Install-state принадлежит другой версии Solrotor Extended.");
         // A GameRoot already stored must match the verified folder. An empty stored value is
         // accepted and filled in below, but a different folder is rejected.
-        if (!string.IsNullOrWhiteSpace(state.GameRoot) && !Path.GetFullPath(state.GameRoot).Equals(game, StringComparison.OrdinalIgnoreCase))
+        if (!string.IsNullOrWhiteSpace(state.GameRoot) && !Path.TrimEndingDirectorySeparator(Path.GetFullPath(state.GameRoot)).Equals(game, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("GameRoot в install-state не совпадает с проверенной установкой.");
         // The state file is rewritten only when the stored value differs, for example when it was
         // empty or differed only by case or a trailing separator.

@@ -288,6 +288,7 @@ internal static class SkyrimIntegritySelfTestRunner
         };
         // Any exception ends the run with a single failed entry, so later cases are skipped but
         // the report still returns with Success false.
+        string? settingsRoot = null;
         try
         {
             var context = PackageContext.Load(releaseRoot);
@@ -355,7 +356,7 @@ internal static class SkyrimIntegritySelfTestRunner
 
             // A unique temp folder keeps settings tests apart from real game documents and from
             // parallel runs.
-            var settingsRoot = Path.Combine(Path.GetTempPath(), "SolrotorSettingsDiagnostics-" + Guid.NewGuid().ToString("N"));
+            settingsRoot = Path.Combine(Path.GetTempPath(), "SolrotorSettingsDiagnostics-" + Guid.NewGuid().ToString("N"));
             var settingsGameRoot = Path.Combine(settingsRoot, "game");
             var settingsDocumentsRoot = Path.Combine(settingsRoot, "documents");
             var settingsStatePath = Path.Combine(settingsRoot, "state", "launch-state.json");
@@ -399,6 +400,7 @@ internal static class SkyrimIntegritySelfTestRunner
         {
             report.Tests.Add(new TestCaseResult { Name = "Skyrim integrity self-test execution", Passed = false, Detail = ex.ToString() });
         }
+        finally { if (settingsRoot is not null && Directory.Exists(settingsRoot)) Directory.Delete(settingsRoot, true); }
 
         // A run with no recorded cases counts as failed rather than vacuously successful.
         report.Success = report.Tests.Count > 0 && report.Tests.All(test => test.Passed);

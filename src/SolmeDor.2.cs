@@ -178,6 +178,9 @@ namespace SolmeDor
                 // what lets the gameplay-path default below apply.
                 if (group.SelectionMode.Equals("multiple", StringComparison.OrdinalIgnoreCase)) selection.MultipleChoices[group.Id] = exact.Select(c => c.Id).ToList();
                 else if (exact.Count == 1) selection.SingleChoices[group.Id] = exact[0].Id;
+                // A choice whose components all lie within another matching choice's is not an
+                // exact match of what was installed, so the widest one is taken.
+                else if (exact.Where(c => !exact.Any(o => o.ComponentIds.Count > c.ComponentIds.Count && c.ComponentIds.All(o.ComponentIds.Contains))).ToList() is [var widest]) selection.SingleChoices[group.Id] = widest.Id;
                 else if (!selection.SingleChoices.ContainsKey(group.Id) && exact.Count == 0)
                 {
                     // With no matching choice, fall back to the only ready

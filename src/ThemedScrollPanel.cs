@@ -42,9 +42,8 @@ internal sealed class ThemedScrollPanel : Panel
     {
         control.MouseWheel += (_, e) =>
         {
-            // One notch (delta 120) moves 70 px. Integer division drops any delta under 120, so it
-            // scrolls nothing.
-            ScrollTo(offset - (e.Delta / 120) * 70);
+            // One notch (delta 120) moves 70 px; a smaller touchpad delta moves its share of that.
+            ScrollTo(offset - e.Delta * 70 / 120);
             if (e is HandledMouseEventArgs handled) handled.Handled = true;
         };
         // Controls added later get the same wheel and focus hooks and trigger a re-layout, so the

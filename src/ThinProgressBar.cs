@@ -26,8 +26,9 @@ internal sealed class ThinProgressBar : Control
             if (value >= maximum) throw new ArgumentOutOfRangeException(nameof(value), "Minimum must be less than Maximum.");
             minimum = value;
             // Reassigning Value re-clamps the current target into the new range and redraws or
-            // animates as needed.
+            // animates as needed; the bar is redrawn for the new range either way.
             Value = targetValue;
+            Invalidate();
         }
     }
 
@@ -40,6 +41,7 @@ internal sealed class ThinProgressBar : Control
             if (value <= minimum) throw new ArgumentOutOfRangeException(nameof(value), "Maximum must be greater than Minimum.");
             maximum = value;
             Value = targetValue;
+            Invalidate();
         }
     }
 

@@ -103,15 +103,18 @@ public sealed class UpdatePackageInstaller
         if (manifestEntry is not null)
         {
             var manifestInputs = payloadEntries
-                .Select(entry => UpdateInputFile.FromManifest(entry.Path, entry.Size))
+                .Select(entry => UpdateInputFile.FromSevenZip(entry.Path, entry.Size,
+                    destination => _sevenZip.ExtractEntryToFile(archivePath, entry.Path, destination)))
                 .Select(entry => Route(entry, manifest.Files))
                 .ToList();
             // Direct mode needs format 2 or later and a non-empty file list. It also needs no INI
-            // merges and every routed file under Data. Anything else falls back to per-entry
-            // streaming below.
+            // merges and every routed file stored in the archive at its own Data path, since 7-Zip
+            // extracts the entries as they are into the game root. Anything else falls back to
+            // per-entry streaming below.
             var direct = payloadEntries.Count > 0 && manifest.FormatVersion >= 2
                          && manifest.Files.Count > 0 && manifest.IniMerges.Count == 0
-                         && manifestInputs.All(file => file.TargetRoot.Equals("Data", StringComparison.OrdinalIgnoreCase));
+                         && manifestInputs.All(file => file.TargetRoot.Equals("Data", StringComparison.OrdinalIgnoreCase)
+                             && file.Entry.FullName.Replace('/', '\\').TrimStart('\\').Equals("Data\\" + file.RelativePath, StringComparison.OrdinalIgnoreCase));
             _log?.Invoke($"Проверка прямого режима: format={manifest.FormatVersion}; files={manifest.Files.Count:N0}; payload={payloadEntries.Count:N0}; preciseRoutes={manifest.Files.Count(file => !string.IsNullOrWhiteSpace(file.SourcePath)):N0}; direct={direct}; deletes={manifest.DeleteFiles.Count}; deleteDirectories={manifest.DeleteDirectories.Count}; ini={manifest.IniMerges.Count}.");
             if (direct)
             {
@@ -130,7 +133,7 @@ public sealed class UpdatePackageInstaller
         }
         // Errors other than InvalidDataException during listing, routing or installation are
         // reported as an unrecognised archive, with the original as the inner exception.
-        // Validation errors pass through unchanged.
+        // Validation errors, cancellation and I/O failures pass through unchanged.
         try
         {
             if (payloadEntries.Count == 0) throw new InvalidDataException("Архив не содержит файлов: " + Path.GetFileName(archivePath));
@@ -149,7 +152,7 @@ public sealed class UpdatePackageInstaller
         {
             throw;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not (OperationCanceledException or IOException))
         {
             throw new InvalidDataException("Файл не распознан как поддерживаемый архив мода: "
                                            + Path.GetFileName(archivePath), ex);
@@ -373,16 +376,20 @@ public sealed class UpdatePackageInstaller
                 // existing files and with parallel entries.
                 var temp = targetPath + ".solrotor-update-" + Guid.NewGuid().ToString("N") + ".tmp";
                 var installedBefore = installedBytes;
-                Entry.ExtractToFile(temp, true, copiedBytes =>
+                try
                 {
-                    token.ThrowIfCancellationRequested();
-                    // Per-entry progress is capped at payloadBytes, so a copy callback that
-                    // reports more bytes than announced cannot push the value past 88. The file
-                    // stage maps 0..payloadBytes onto 20..88. For example, 50 of 200 bytes gives
-                    // 20 + 50*68/200 = 37.
-                    var installed = Math.Min(payloadBytes, installedBefore + Math.Max(0L, copiedBytes));
-                    ReportProgress("Прямая распаковка файлов обновления", 20 + (int)(installed * 68L / payloadBytes));
-                });
+                    Entry.ExtractToFile(temp, true, copiedBytes =>
+                    {
+                        token.ThrowIfCancellationRequested();
+                        // Per-entry progress is capped at payloadBytes, so a copy callback that
+                        // reports more bytes than announced cannot push the value past 88. The file
+                        // stage maps 0..payloadBytes onto 20..88. For example, 50 of 200 bytes gives
+                        // 20 + 50*68/200 = 37.
+                        var installed = Math.Min(payloadBytes, installedBefore + Math.Max(0L, copiedBytes));
+                        ReportProgress("Прямая распаковка файлов обновления", 20 + (int)(installed * 68L / payloadBytes));
+                    });
+                }
+                catch { if (File.Exists(temp)) File.Delete(temp); throw; }
                 // Size and SHA-256 are checked on the temporary copy before the original is moved
                 // away. A mismatch therefore leaves the target untouched and only deletes the
                 // temporary file.
@@ -850,19 +857,16 @@ public sealed class UpdatePackageInstaller
             // from plans rather than installedFiles, because files past the first failed check
             // were extracted but never recorded.
             foreach (var installedFile in installedFiles) installState.Files.Remove(installedFile);
-            if (extracted)
+            // Files are restored in reverse plan order. Each target is deleted only after
+            // extraction has happened, and the original comes back from its cache path only if
+            // the backup still exists, also when the run stopped while originals were moved.
+            foreach (var plan in plans.AsEnumerable().Reverse())
             {
-                // Files are restored in reverse plan order. Each target is deleted only after
-                // extraction has happened, and the original comes back from its cache path only if
-                // the backup still exists.
-                foreach (var plan in plans.AsEnumerable().Reverse())
+                if (extracted && File.Exists(plan.TargetPath)) File.Delete(plan.TargetPath);
+                if (plan.HadOriginal && plan.BackupRelativePath is not null)
                 {
-                    if (File.Exists(plan.TargetPath)) File.Delete(plan.TargetPath);
-                    if (plan.HadOriginal && plan.BackupRelativePath is not null)
-                    {
-                        var backup = SafePaths.UnderRoot(backupRoot, plan.BackupRelativePath);
-                        if (File.Exists(backup)) CacheStorage.RestoreFile(backup, plan.TargetPath);
-                    }
+                    var backup = SafePaths.UnderRoot(backupRoot, plan.BackupRelativePath);
+                    if (File.Exists(backup)) CacheStorage.RestoreFile(backup, plan.TargetPath);
                 }
             }
             foreach (var deleted in deletedSnapshots.AsEnumerable().Reverse())

@@ -137,7 +137,7 @@ internal sealed class UserModsForm : ModDialog
     /// Any failure is shown to the user and Reload is skipped, so the view keeps the state from
     /// before the failed operation until the next reload.
     /// </summary>
-    void Run(Action action) { try { action(); Reload(); } catch (Exception ex) { SolrotorDialog.Show(this, "Операция остановлена", ex.Message); } }
+    void Run(Action action) { try { var id = (mods.SelectedItem as Item)?.Record.Id; action(); Reload(id); } catch (Exception ex) { SolrotorDialog.Show(this, "Операция остановлена", ex.Message); } }
     void ApplyChoices()
     {
         // Commits any combo edit still open so the last-changed cell is read with its new value.

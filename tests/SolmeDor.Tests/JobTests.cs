@@ -78,6 +78,85 @@ public class JobTests
     }
 
     [Fact]
+    public async Task Seven_zip_update_lands_plain_paths_in_Data_records_conditional_files_and_restores_originals_on_failure()
+    {
+        var miniA = PackageContext.Load(package.Root).Files.Single(f => f.RelativePath == "a.txt").Sha256;
+        static string Sha(string text) => BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "");
+        static UpdateFileDefinition File1(string relative, string text) => new() { RelativePath = relative, Size = Encoding.UTF8.GetByteCount(text), Sha256 = Sha(text) };
+        async Task<(string Game, InstallEngine Engine, Exception? Error)> Update(UpdatePackageManifest manifest, params (string Entry, string Text)[] entries)
+        {
+            var (engine, context, game, profile, docs) = package.Install();
+            var source = Path.Combine(Path.GetDirectoryName(game)!, "update-source");
+            foreach (var (entry, text) in entries) { var path = Path.Combine(source, entry); Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllText(path, text); }
+            File.WriteAllText(Path.Combine(source, "solrotor-update.json"), JsonSerializer.Serialize(manifest, JsonSupport.Options));
+            var archive = Path.Combine(Path.GetDirectoryName(game)!, "update.7z");
+            new SevenZipService(context.SevenZipPath).Create(archive, source, [.. entries.Select(e => e.Entry), "solrotor-update.json"]);
+            try { Assert.True((await new UpdatePackageInstaller(context, engine).InstallAsync(game, docs, profile, archive)).Success); return (game, engine, null); }
+            catch (Exception ex) { return (game, engine, ex); }
+        }
+
+        // An entry stored without its Data prefix is routed to Data, so it must not be unpacked as it is into the game root.
+        var (game, _, error) = await Update(new UpdatePackageManifest { FormatVersion = 2, PackageId = "mini", Version = "1.1-plain", Files = [File1("textures\\plain.dds", "plain")] }, ("textures/plain.dds", "plain"));
+        Assert.Null(error);
+        Assert.Equal("plain", File.ReadAllText(Path.Combine(game, "Data", "textures", "plain.dds")));
+        Assert.False(Directory.Exists(Path.Combine(game, "textures")));
+
+        // A release's conditional file is stored again from the archive after a direct install.
+        var release = File1("a.txt", "release-a");
+        release.MatchCurrentSha256 = miniA;
+        (game, var engine, error) = await Update(new UpdatePackageManifest { FormatVersion = 8, PackageId = "mini", Version = "1.1-release", ResultPackVersion = "1.1", Files = [release] }, ("Data/a.txt", "release-a"));
+        Assert.Null(error);
+        var state = JsonSerializer.Deserialize<InstallState>(File.ReadAllText(engine.StatePath(game)), JsonSupport.Options)!;
+        Assert.Equal(["a.txt"], state.ReleaseFiles.Select(f => f.RelativePath));
+        Assert.Equal("1.1", state.PackVersion);
+
+        // A plugin anchor that is missing fails after the replaced file went to the cache, before 7-Zip runs.
+        (game, _, error) = await Update(new UpdatePackageManifest { FormatVersion = 2, PackageId = "mini", Version = "1.1-broken", Files = [File1("a.txt", "new-a"), File1("New.esp", "plugin")], PluginPlacements = [new UpdatePluginPlacement { Name = "New.esp", InsertAfter = "Missing.esp" }] }, ("Data/a.txt", "new-a"), ("Data/New.esp", "plugin"));
+        Assert.IsType<InvalidDataException>(error);
+        Assert.True(Hashing.Matches(Path.Combine(game, "Data", "a.txt"), miniA));
+    }
+
+    [Fact]
+    public void Verified_archive_with_its_files_at_the_top_level_streams_them()
+    {
+        var (_, context, game, profile, _) = package.Install();
+        var source = Path.Combine(Path.GetDirectoryName(game)!, "flora-source");
+        Directory.CreateDirectory(Path.Combine(source, "textures"));
+        File.WriteAllText(Path.Combine(source, "textures", "top.dds"), "top");
+        File.WriteAllText(Path.Combine(source, "SOLROTOR-FLORA-1.1-MANIFEST.json"), JsonSerializer.Serialize(new { version = 1, entries = new[] { new { relativePath = "textures/top.dds", size = 3, sha256 = Hashing.Sha256(Path.Combine(source, "textures", "top.dds")) } } }));
+        var archivePath = Path.Combine(Path.GetDirectoryName(game)!, "flora.7z");
+        new SevenZipService(context.SevenZipPath).Create(archivePath, source, "textures/top.dds", "SOLROTOR-FLORA-1.1-MANIFEST.json");
+        using var archive = new ModArchive(archivePath, context.SevenZipPath, Path.GetDirectoryName(game));
+        var input = Assert.Single(archive.PlainFilesVerifiedStream(Assert.Single(archive.DataRoots()), new UserModStore(context, game, profile)));
+        Assert.Equal("textures/top.dds", input.RelativePath);
+    }
+
+    [Fact]
+    public void Creation_club_file_whose_path_names_one_of_its_any_modules_needs_only_that_module()
+    {
+        var context = PackageContext.Load(package.Root);
+        for (int n = 1; n <= 5; n++) context.Package.Game.RequiredOfficialFiles.Add(new OfficialFileRequirement { Kind = "creation-club", RelativePath = $"Data\\ccEEJSSE00{n}-Module.esl" });
+        var requirement = CreationClubService.RequirementFor(context, new PayloadFileRecord { RelativePath = "textures\\ccEEJSSE002\\basket.dds", Source = "Broken Baskets CC Textures" });
+        Assert.True(requirement.IsSatisfied(CreationClubService.Simulate(context, ["ccEEJSSE002-Module.esl"])));
+        Assert.False(requirement.IsSatisfied(CreationClubService.Simulate(context, ["ccEEJSSE001-Module.esl"])));
+    }
+
+    [Fact]
+    public void Quick_launch_accepts_a_stored_game_root_with_a_trailing_separator()
+    {
+        var (engine, _, game, _, _) = package.Install();
+        var statePath = engine.StatePath(game);
+        var state = JsonSerializer.Deserialize<InstallState>(File.ReadAllText(statePath), JsonSupport.Options)!;
+        state.GameRoot = game + Path.DirectorySeparatorChar;
+        File.WriteAllText(statePath, JsonSerializer.Serialize(state, JsonSupport.Options));
+        var links = Path.Combine(Path.GetDirectoryName(game)!, "links");
+        // Shortcut creation after the state check needs COM, which Mono lacks; only the state check is judged here.
+        try { QuickLaunchService.RegisterVerifiedInstallation(statePath, game, state.PackId, state.BuildId, typeof(PackageContext).Assembly.Location, links, links, Path.Combine(links, "launcher-state.json")); }
+        catch (Exception ex) { Assert.IsNotType<InvalidDataException>(ex); }
+        Assert.Equal(game, JsonSerializer.Deserialize<InstallState>(File.ReadAllText(statePath), JsonSupport.Options)!.GameRoot);
+    }
+
+    [Fact]
     public async Task Cache_holds_installed_archives_until_cleared()
     {
         var cache = new PackageCacheService(PackageContext.Load(package.Root));

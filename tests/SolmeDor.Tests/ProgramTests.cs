@@ -42,6 +42,17 @@ public class ProgramTests
     }
 
     [Fact]
+    public void Clean_install_mode_reports_the_prefs_file_as_unchanged_even_when_the_runtime_is_refused()
+    {
+        var output = EngineTests.Sandbox("program-clean-install");
+        Directory.CreateDirectory(Path.Combine(output, "Документы"));
+        File.WriteAllText(Path.Combine(output, ".solrotor-clean-install-test"), "");
+        File.WriteAllText(Path.Combine(output, "Документы", "SkyrimPrefs.ini"), "[Display]\n");
+        Assert.Equal(19, Start("--clean-install-test", EngineTests.AppRoot, output, Path.Combine(output, "selection.json")));
+        Assert.Contains("\"changesSkyrimPrefs\": false", File.ReadAllText(Path.Combine(output, "clean-install-result.json")));
+    }
+
+    [Fact]
     public void Skyrim_integrity_check_reports_the_stand_in_game_and_exits_zero_unless_red()
     {
         var game = Path.Combine(EngineTests.Sandbox("program-game"), "game");
