@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
+using System.Windows.Forms;
 using SolmeDor;
 using Xunit;
 
@@ -252,5 +253,38 @@ public class JobTests
         var restored = new FomodSession(document, new FomodEnvironment(game, profile));
         restored.Restore(saved.ConfigHash, saved.FomodSelections);
         Assert.Equal([group.Options[1].Id], restored.Selected);
+    }
+}
+
+public class ConfigurationFormTests
+{
+    [Fact]
+    public void Restored_choices_of_a_shown_conditional_group_survive_building_the_form_before_it_is_shown()
+    {
+        var context = PackageContext.Load(EngineTests.AppRoot);
+        context.UserOptions.Pages.SelectMany(p => p.EffectiveGroups()).Single(g => g.Id == "gameplay-path").EnabledWhenChoiceId = "look-a";
+        var game = EngineTests.Sandbox("configuration");
+        var state = new InstallState
+        {
+            PackId = context.Package.PackId, GameRoot = game, SelectedComponents = ["look-a", "path-mage"],
+            Selection = new InstallSelection { SingleChoices = { ["look"] = "look-a" }, MultipleChoices = { ["gameplay-path"] = ["mage"] }, ComponentIds = ["look-a", "path-mage"] }
+        };
+        Directory.CreateDirectory(Path.Combine(game, ".solrotor-client", "state"));
+        File.WriteAllText(Path.Combine(game, ".solrotor-client", "state", "install-state.json"), JsonSerializer.Serialize(state, JsonSupport.Options));
+        using var form = new InstallOptionsForm(context, game);
+        Assert.Equal(["mage"], form.GameplayChoicesForTest);
+    }
+}
+
+public class ScrollPanelTests
+{
+    [Fact]
+    public void A_wheel_delta_under_one_notch_still_scrolls()
+    {
+        using var panel = new ThemedScrollPanel { Size = new System.Drawing.Size(400, 300) };
+        panel.Content.Controls.Add(new Panel { Size = new System.Drawing.Size(300, 2000) });
+        var viewport = (Control)typeof(ThemedScrollPanel).GetField("viewport", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(panel)!;
+        typeof(Control).GetMethod("OnMouseWheel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(viewport, [new HandledMouseEventArgs(MouseButtons.None, 0, 0, 0, -40)]);
+        Assert.Equal(23, panel.ScrollOffset);
     }
 }
