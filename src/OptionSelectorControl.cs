@@ -71,7 +71,7 @@ internal sealed class OptionSelectorControl : UserControl
         // Hints name what the arrows select: they step through ready choices only, and a selection
         // that is not ready sits at -1 among them, as in MoveSelection.
         List<UserOptionChoice> ready = group.Choices.Where(choice => choice.IsReady).ToList();
-        int readyIndex = selectedChoice is null ? -1 : ready.IndexOf(selectedChoice);
+        int readyIndex = ready.IndexOf(selectedChoice!);
         selectedTitle.Text = selectedChoice?.DisplayName ?? "Вариант недоступен";
         selectedDescription.Text = selectedChoice?.Description ?? "";
         // Adding Count before the modulo keeps the index non-negative, so the hint wraps. With 4

@@ -16,6 +16,9 @@ public class EngineTests
     internal static string Sandbox(string name) =>
         Path.Combine(Path.GetTempPath(), "solmedor-self-test", name + "-" + Guid.NewGuid().ToString("N"));
 
+    /// <summary>The SHA-256 of a text's UTF-8 bytes, as update manifests list it.</summary>
+    internal static string Sha(string text) => BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(text))).Replace("-", "");
+
     private void AssertReport(SelfTestReport report)
     {
         foreach (var test in report.Tests) output.WriteLine($"{(test.Passed ? "PASS" : "FAIL")} {test.Name} {test.Detail}");

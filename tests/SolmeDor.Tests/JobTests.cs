@@ -82,8 +82,7 @@ public class JobTests
     public async Task Seven_zip_update_lands_plain_paths_in_Data_records_conditional_files_and_restores_originals_on_failure()
     {
         var miniA = PackageContext.Load(package.Root).Files.Single(f => f.RelativePath == "a.txt").Sha256;
-        static string Sha(string text) => BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "");
-        static UpdateFileDefinition File1(string relative, string text) => new() { RelativePath = relative, Size = Encoding.UTF8.GetByteCount(text), Sha256 = Sha(text) };
+        static UpdateFileDefinition File1(string relative, string text) => new() { RelativePath = relative, Size = Encoding.UTF8.GetByteCount(text), Sha256 = EngineTests.Sha(text) };
         async Task<(string Game, InstallEngine Engine, Exception? Error)> Update(UpdatePackageManifest manifest, params (string Entry, string Text)[] entries)
         {
             var (engine, context, game, profile, docs) = package.Install();

@@ -86,12 +86,11 @@ public class ProgramTests
         var folder = EngineTests.Sandbox("program-delete");
         Directory.CreateDirectory(folder);
         var zip = Path.Combine(folder, "delete.zip");
-        string Sha(string text) => BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "");
         using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
         {
             void Entry(string name, string text) { using var writer = new StreamWriter(archive.CreateEntry(name).Open(), new UTF8Encoding(false)); writer.Write(text); }
-            Entry("solrotor-update.json", "{\"formatVersion\":4,\"packageId\":\"solrotor-stand-in\",\"version\":\"3.1.0-delete\",\"files\":[{\"targetRoot\":\"Data\",\"relativePath\":\"fix.txt\",\"size\":5,\"sha256\":\"" + Sha("fixed")
-                + "\"}],\"deleteFiles\":[{\"targetRoot\":\"Data\",\"relativePath\":\"meshes\\\\old.txt\",\"expectedSha256\":\"" + Sha("obsolete") + "\"}]}");
+            Entry("solrotor-update.json", "{\"formatVersion\":4,\"packageId\":\"solrotor-stand-in\",\"version\":\"3.1.0-delete\",\"files\":[{\"targetRoot\":\"Data\",\"relativePath\":\"fix.txt\",\"size\":5,\"sha256\":\"" + EngineTests.Sha("fixed")
+                + "\"}],\"deleteFiles\":[{\"targetRoot\":\"Data\",\"relativePath\":\"meshes\\\\old.txt\",\"expectedSha256\":\"" + EngineTests.Sha("obsolete") + "\"}]}");
             Entry("Data/fix.txt", "fixed");
         }
         var report = Path.Combine(folder, "report.json");

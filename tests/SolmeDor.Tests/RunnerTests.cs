@@ -33,8 +33,6 @@ public class RunnerTests
         return path;
     }
 
-    private static string Sha(string text) => BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "");
-
     [Fact]
     public void Update_package_runner_checks_what_the_manifest_promises()
     {
@@ -43,10 +41,10 @@ public class RunnerTests
         {
             FormatVersion = 1, PackageId = "mini", Version = "1.2-test",
             Files = [new UpdateFileDefinition { TargetRoot = "Data", RelativePath = "fix.txt", Size = 5, Sha256 = sha },
-                new UpdateFileDefinition { TargetRoot = "Data", RelativePath = "Fix.esp", Size = 6, Sha256 = Sha("plugin") }],
+                new UpdateFileDefinition { TargetRoot = "Data", RelativePath = "Fix.esp", Size = 6, Sha256 = EngineTests.Sha("plugin") }],
             PluginPlacements = [new UpdatePluginPlacement { Name = "Fix.esp", InsertAfter = "Skyrim.esm" }]
         }, JsonSupport.Options);
-        var good = Zip(runs, ("solrotor-update.json", Manifest(Sha("fixed"))), ("Data/fix.txt", "fixed"), ("Data/Fix.esp", "plugin"));
+        var good = Zip(runs, ("solrotor-update.json", Manifest(EngineTests.Sha("fixed"))), ("Data/fix.txt", "fixed"), ("Data/Fix.esp", "plugin"));
         var report = UpdatePackageSelfTestRunner.Run(package.Root, good, runs);
         Assert.True(report.Success, string.Join("; ", report.Tests.Where(t => !t.Passed).Select(t => t.Name + " " + t.Detail)));
     }
