@@ -62,15 +62,15 @@ public static class TargetedQaRunner
         // The SingleGroup check above records that case but does not stop execution.
         var orcOnlyChoice = userGroups.First(group => group.Id.Equals("girls-heavy", StringComparison.OrdinalIgnoreCase)).Choices
             .FirstOrDefault(choice => choice.Id.Equals("solrotor-orcish-only", StringComparison.OrdinalIgnoreCase));
-        var orcOnlyChoice2 = userGroups.First(group => group.Id.Equals("girls-heavy", StringComparison.OrdinalIgnoreCase)).Choices
+        var heavyArmorsChoice = userGroups.First(group => group.Id.Equals("girls-heavy", StringComparison.OrdinalIgnoreCase)).Choices
             .FirstOrDefault(choice => choice.Id.Equals("girls-heavy-armors", StringComparison.OrdinalIgnoreCase));
         var orcOnlyComponent = ctx.Package.Components.FirstOrDefault(component => component.Id.Equals("solrotor-orcish-only", StringComparison.OrdinalIgnoreCase));
         Check("Третий Heavy Armor вариант устанавливает только урезанный Solrotor Orcish",
             orcOnlyChoice?.ComponentIds.SequenceEqual(["solrotor-orcish-only"], StringComparer.OrdinalIgnoreCase) == true &&
             orcOnlyComponent?.DependsOn.Count == 0);
         Check("Помеченное неиспользуемым Heavy Armor preview исключено",
-            orcOnlyChoice2?.EffectiveImages.SequenceEqual(["Assets/Installer/HeavyArmor/girls-heavy-full.jpg"], StringComparer.OrdinalIgnoreCase) == true &&
-            !Directory.EnumerateFiles(Path.Combine(root, "Assets", "Installer", "HeavyArmor")).Any(path6 => Path.GetFileName(path6).Contains("overview", StringComparison.OrdinalIgnoreCase) || Path.GetFileName(path6).Contains("не использовать", StringComparison.OrdinalIgnoreCase)));
+            heavyArmorsChoice?.EffectiveImages.SequenceEqual(["Assets/Installer/HeavyArmor/girls-heavy-full.jpg"], StringComparer.OrdinalIgnoreCase) == true &&
+            !Directory.EnumerateFiles(Path.Combine(root, "Assets", "Installer", "HeavyArmor")).Any(path => Path.GetFileName(path).Contains("overview", StringComparison.OrdinalIgnoreCase) || Path.GetFileName(path).Contains("не использовать", StringComparison.OrdinalIgnoreCase)));
         Check("Additional Outfits — один режим и множественный набор",
             SingleGroup(userGroups, "additional-outfits-mode", 2) && MultipleGroup(userGroups, "additional-outfits-items", 4));
         var additiveChoice = userGroups.First(group => group.Id.Equals("additional-outfits-mode", StringComparison.OrdinalIgnoreCase)).Choices
@@ -113,12 +113,12 @@ public static class TargetedQaRunner
         // makes them irrelevant.
         state.SelectSingle("cbbe-body-type", "curvy"); state.SelectSingle("cbbe-base-layer", "nude"); state.SelectSingle("cbbe-game-outfits", "with-outfits"); state.SelectSingle("girls-heavy", "solrotor-orcish-only");
         state.SelectSingle("additional-outfits-mode", "additional-outfits"); state.SetMultiple("additional-outfits-items", "einherjr-armor", true); state.SetMultiple("additional-outfits-items", "viper-skyforge-armor", true);
-        var installSelection3 = state.Build(root);
-        var resolvedComponents = ComponentPlanner.Resolve(ctx.Package, installSelection3.ComponentIds);
+        var installSelection = state.Build(root);
+        var resolvedComponents = ComponentPlanner.Resolve(ctx.Package, installSelection.ComponentIds);
         var routedIds = resolvedComponents.Select(component => component.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Besides the chosen and excluded components, every component marked Required must survive
         // resolution.
-        Check("Выборы маршрутизируются без смешивания взаимоисключающих компонентов", installSelection3.SkyrimEdition == "AE" && routedIds.Contains("skyrim-ae") && !routedIds.Contains("skyrim-se") && routedIds.Contains("solrotor-orcish-only") && !routedIds.Contains("girls-heavy-full") && routedIds.Contains("outfit-einherjr") && routedIds.Contains("outfit-viper-skyforge") && !routedIds.Contains("outfit-melony") && !routedIds.Contains("outfit-twilight-princess") && ctx.Package.Components.Where(component => component.Required).All(component => routedIds.Contains(component.Id)));
+        Check("Выборы маршрутизируются без смешивания взаимоисключающих компонентов", installSelection.SkyrimEdition == "AE" && routedIds.Contains("skyrim-ae") && !routedIds.Contains("skyrim-se") && routedIds.Contains("solrotor-orcish-only") && !routedIds.Contains("girls-heavy-full") && routedIds.Contains("outfit-einherjr") && routedIds.Contains("outfit-viper-skyforge") && !routedIds.Contains("outfit-melony") && !routedIds.Contains("outfit-twilight-princess") && ctx.Package.Components.Where(component => component.Required).All(component => routedIds.Contains(component.Id)));
         var fixedComponents = ctx.Package.Components.Where(component => FixedComponents.Contains(component.Id, StringComparer.OrdinalIgnoreCase)).ToList();
         Check("Фиксированные компоненты обязательны и скрыты", fixedComponents.Count == FixedComponents.Length && fixedComponents.All(component => component.Required && !component.Visible));
         var verification = InstallEngine.VerifyPackage(ctx, false);
@@ -127,14 +127,14 @@ public static class TargetedQaRunner
         // Each preview path must pass three separate guards: a safe relative form, not rooted, and
         // an existing file under root. At least 11 distinct paths are expected across choice-level
         // and group-level images.
-        Check("Preview используют только packaged assets", previewPaths.Count >= 11 && previewPaths.All(text2 => SafePaths.IsSafeRelative(text2) && !Path.IsPathRooted(text2) && File.Exists(SafePaths.UnderRoot(root, text2))), string.Join("; ", previewPaths));
+        Check("Preview используют только packaged assets", previewPaths.Count >= 11 && previewPaths.All(text => SafePaths.IsSafeRelative(text) && !Path.IsPathRooted(text) && File.Exists(SafePaths.UnderRoot(root, text))), string.Join("; ", previewPaths));
         var uiRoot = Path.Combine(root, "Assets", "UI");
         var fontRoot = Path.Combine(uiRoot, "Fonts");
         var landingBackground = Path.Combine(uiRoot, "landing-background.jpg");
         var logo = Path.Combine(uiRoot, "solrotor-logo.png");
         // A missing Fonts folder yields an empty array instead of an enumeration exception. Only
         // .ttf and .otf files at the top level count.
-        var uiFonts = Directory.Exists(fontRoot) ? Directory.EnumerateFiles(fontRoot, "*", SearchOption.TopDirectoryOnly).Where(path6 => Path.GetExtension(path6).Equals(".ttf", StringComparison.OrdinalIgnoreCase) || Path.GetExtension(path6).Equals(".otf", StringComparison.OrdinalIgnoreCase)).ToArray() : [];
+        var uiFonts = Directory.Exists(fontRoot) ? Directory.EnumerateFiles(fontRoot, "*", SearchOption.TopDirectoryOnly).Where(path => Path.GetExtension(path).Equals(".ttf", StringComparison.OrdinalIgnoreCase) || Path.GetExtension(path).Equals(".otf", StringComparison.OrdinalIgnoreCase)).ToArray() : [];
         Check("Фон, логотип и шрифты UI упакованы вместе с клиентом", File.Exists(landingBackground) && File.Exists(logo) && uiFonts.Length > 0, $"Фон: {File.Exists(landingBackground)}; логотип: {File.Exists(logo)}; шрифтов: {uiFonts.Length}");
         var themeAccents = new[] { UiTheme.Line, UiTheme.LineStrong, UiTheme.Selection };
         Check("Акценты UI — холодное серебро без тёплого уклона", themeAccents.All(IsColdSilver), string.Join("; ", themeAccents.Select(color => $"R{color.R}/G{color.G}/B{color.B}")));
@@ -148,8 +148,8 @@ public static class TargetedQaRunner
             Check("Landing использует упакованные фон и логотип", form.LandingHasBackgroundForTest && form.LandingHasLogoForTest);
             Check("Фоновая картинка существует только на landing", form.LandingBackgroundCountForTest() == 1, "LandingBackgroundPanel: " + form.LandingBackgroundCountForTest());
             Check("На landing видна только кнопка «Приступить», без действий сборки",
-                landingTexts.Any(text2 => text2.Equals("ПРИСТУПИТЬ", StringComparison.OrdinalIgnoreCase)) &&
-                ExpectedSetupActions.Concat(ExpectedInstalledActions).Distinct(StringComparer.OrdinalIgnoreCase).All(action => !landingTexts.Any(text2 => text2.Equals(action, StringComparison.OrdinalIgnoreCase))),
+                landingTexts.Any(text => text.Equals("ПРИСТУПИТЬ", StringComparison.OrdinalIgnoreCase)) &&
+                ExpectedSetupActions.Concat(ExpectedInstalledActions).Distinct(StringComparer.OrdinalIgnoreCase).All(action => !landingTexts.Any(text => text.Equals(action, StringComparison.OrdinalIgnoreCase))),
                 string.Join(" | ", landingTexts));
             Check("Используется один фирменный тонкий индикатор прогресса", form.ThinProgressCountForTest() == 1, "ThinProgressBar: " + form.ThinProgressCountForTest());
             var windows100 = new InstallProgress
@@ -251,25 +251,25 @@ public static class TargetedQaRunner
             // were set. So only three CBBE keys are expected, and the "curvy-nude-outfits-True"
             // combination's components must all be included.
             Check("Ответы CBBE автоматически собирают одну установочную комбинацию",
-                installSelection3.CbbeConfiguration.Count == 3 &&
-                !installSelection3.CbbeConfiguration.ContainsKey("cbbe-underwear-style") &&
-                !installSelection3.CbbeConfiguration.ContainsKey("cbbe-underwear-color") &&
+                installSelection.CbbeConfiguration.Count == 3 &&
+                !installSelection.CbbeConfiguration.ContainsKey("cbbe-underwear-style") &&
+                !installSelection.CbbeConfiguration.ContainsKey("cbbe-underwear-color") &&
                 curvyMatrix is not null &&
-                curvyMatrix.ComponentIds.All(component => installSelection3.ComponentIds.Contains(component, StringComparer.OrdinalIgnoreCase)));
+                curvyMatrix.ComponentIds.All(component => installSelection.ComponentIds.Contains(component, StringComparer.OrdinalIgnoreCase)));
             Check("Маршрутизация передаёт точные AE/Heavy/Outfits выборы без альтернатив",
-                installSelection3.SkyrimEdition == "AE" &&
-                installSelection3.HeavyArmorMode == "solrotor-orcish-only" &&
-                installSelection3.AdditionalOutfits.OrderBy(value => value).SequenceEqual(new[] { "einherjr-armor", "viper-skyforge-armor" }.OrderBy(value => value)) &&
-                installSelection3.ComponentIds.Contains("solrotor-orcish-only", StringComparer.OrdinalIgnoreCase) &&
-                !installSelection3.ComponentIds.Contains("girls-heavy-full", StringComparer.OrdinalIgnoreCase) &&
-                installSelection3.ComponentIds.Contains("outfit-einherjr", StringComparer.OrdinalIgnoreCase) &&
-                installSelection3.ComponentIds.Contains("outfit-viper-skyforge", StringComparer.OrdinalIgnoreCase) &&
-                !installSelection3.ComponentIds.Contains("outfit-melony", StringComparer.OrdinalIgnoreCase));
+                installSelection.SkyrimEdition == "AE" &&
+                installSelection.HeavyArmorMode == "solrotor-orcish-only" &&
+                installSelection.AdditionalOutfits.OrderBy(value => value).SequenceEqual(new[] { "einherjr-armor", "viper-skyforge-armor" }.OrderBy(value => value)) &&
+                installSelection.ComponentIds.Contains("solrotor-orcish-only", StringComparer.OrdinalIgnoreCase) &&
+                !installSelection.ComponentIds.Contains("girls-heavy-full", StringComparer.OrdinalIgnoreCase) &&
+                installSelection.ComponentIds.Contains("outfit-einherjr", StringComparer.OrdinalIgnoreCase) &&
+                installSelection.ComponentIds.Contains("outfit-viper-skyforge", StringComparer.OrdinalIgnoreCase) &&
+                !installSelection.ComponentIds.Contains("outfit-melony", StringComparer.OrdinalIgnoreCase));
             form.ShowActionsForTest(); Application.DoEvents();
             var actionTexts = form.VisibleTextsForTest();
             // This is computed from the action screen's texts before switching to the installed
             // variant, which replaces them.
-            var expectedActionsVisible = ExpectedSetupActions.All(action => actionTexts.Any(text2 => text2.Equals(action, StringComparison.OrdinalIgnoreCase)));
+            var expectedActionsVisible = ExpectedSetupActions.All(action => actionTexts.Any(text => text.Equals(action, StringComparison.OrdinalIgnoreCase)));
             Check("При переходе к действиям встроенный экран выбора скрыт",
                 form.CurrentScreenIdForTest.Equals("actions", StringComparison.OrdinalIgnoreCase) && optionsForm is not null && !optionsForm.Visible);
             Check("Экран действий заполняет всё окно после перехода", form.ActiveScreenFillsClientForTest);
@@ -279,19 +279,19 @@ public static class TargetedQaRunner
                 form.ActionTexts.SequenceEqual(ExpectedSetupActions) && expectedActionsVisible,
                 string.Join(" | ", form.ActionTexts));
             Check("Небольшая проверка целостности доступна отдельно от основных действий",
-                actionTexts.Any(text2 => text2.Equals("Проверить целостность", StringComparison.OrdinalIgnoreCase)));
+                actionTexts.Any(text => text.Equals("Проверить целостность", StringComparison.OrdinalIgnoreCase)));
             form.ShowInstalledActionsForTest(); Application.DoEvents();
             var installedActionTexts = form.VisibleTextsForTest();
             Check("Повторный запуск показывает управление установленной сборкой без новой установки",
                 form.CurrentScreenIdForTest.Equals("actions", StringComparison.OrdinalIgnoreCase) &&
                 form.ActionTexts.SequenceEqual(ExpectedInstalledActions) &&
-                ExpectedInstalledActions.All(action => installedActionTexts.Any(text2 => text2.Equals(action, StringComparison.OrdinalIgnoreCase))) &&
-                !installedActionTexts.Any(text2 => text2.Equals("Установить сборку", StringComparison.OrdinalIgnoreCase)),
+                ExpectedInstalledActions.All(action => installedActionTexts.Any(text => text.Equals(action, StringComparison.OrdinalIgnoreCase))) &&
+                !installedActionTexts.Any(text => text.Equals("Установить сборку", StringComparison.OrdinalIgnoreCase)),
                 string.Join(" | ", form.ActionTexts));
             Check("Экран действий принимает выбор и перетаскивание архивов или ESP/ESL/ESM",
-                form.ActionsAcceptZipDropForTest && installedActionTexts.Any(text2 => text2.Contains("перетащ", StringComparison.OrdinalIgnoreCase)));
+                form.ActionsAcceptZipDropForTest && installedActionTexts.Any(text => text.Contains("перетащ", StringComparison.OrdinalIgnoreCase)));
             Check("На экране действий нет уплывшей служебной строки",
-                !actionTexts.Any(text2 => text2.Contains("Выбор конфигурации сохранён", StringComparison.OrdinalIgnoreCase)),
+                !actionTexts.Any(text => text.Contains("Выбор конфигурации сохранён", StringComparison.OrdinalIgnoreCase)),
                 string.Join(" | ", actionTexts));
             Check("На экране действий нет поля ввода или пустого журнала", !form.HasVisibleOperationTextInputForTest);
             Check("Переходы экранов не используют тяжёлый покадровый захват", !form.UsesHeavyStageTransitionsForTest);
@@ -331,8 +331,8 @@ public static class TargetedQaRunner
                 Check("Валидный install-state при повторном запуске пропускает landing и выборы",
                     repeatForm.CurrentScreenIdForTest.Equals("actions", StringComparison.OrdinalIgnoreCase) &&
                     repeatForm.ActionTexts.SequenceEqual(ExpectedInstalledActions) &&
-                    ExpectedInstalledActions.All(action => repeatLaunchTexts.Any(text2 => text2.Equals(action, StringComparison.OrdinalIgnoreCase))) &&
-                    !repeatLaunchTexts.Any(text2 => text2.Equals("ПРИСТУПИТЬ", StringComparison.OrdinalIgnoreCase)),
+                    ExpectedInstalledActions.All(action => repeatLaunchTexts.Any(text => text.Equals(action, StringComparison.OrdinalIgnoreCase))) &&
+                    !repeatLaunchTexts.Any(text => text.Equals("ПРИСТУПИТЬ", StringComparison.OrdinalIgnoreCase)),
                     "Экран: " + repeatForm.CurrentScreenIdForTest + "; действия: " + string.Join(" | ", repeatForm.ActionTexts));
                 Check("Update использует сохранённый GameRoot автоматически, без выбора папки назначения",
                     repeatForm.TryResolveUpdateTargetForTest(out var repeatTarget) &&
@@ -363,7 +363,7 @@ public static class TargetedQaRunner
 
         // Checks append in call order and never throw. The overall Success is computed once at the
         // end from every recorded check.
-        void Check(string name, bool passed2, string details = "") => report.Checks.Add(new TargetedQaCheck { Name = name, Passed = passed2, Details = details });
+        void Check(string name, bool passed, string details = "") => report.Checks.Add(new TargetedQaCheck { Name = name, Passed = passed, Details = details });
     }
     /// <summary>
     /// Returns true only for a "single"-mode group with exactly the given number of choices. A
