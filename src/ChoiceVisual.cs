@@ -15,7 +15,7 @@ internal sealed class ChoiceVisual : IDisposable{ readonly Control owner; readon
  /// Children are invalidated as well, since they draw over the card and would otherwise keep the
  /// old selection colours.
  /// </summary>
- internal void SelectionChanged(){selection.To(selected()?1:0,180);foreach(Control child in owner.Controls)child.Invalidate();owner.Invalidate();}
+ internal void SelectionChanged(){selection.To(selected()?1:0,UiTheme.SelectionDuration);foreach(Control child in owner.Controls)child.Invalidate();owner.Invalidate();}
  /// <summary>
  /// The card is inset 4 px left and 3 px top and shrunk by 9, so the shadow and border stay inside
  /// the client area. Math.Max keeps a tiny control from getting a negative size.

@@ -18,12 +18,12 @@ internal sealed class OptionPreview : PictureBox
         Height = TileHeight; TabStop = false;
         AccessibleName = title; AccessibleDescription = "Выбрать вариант. Кнопка увеличения открывает изображение.";
         hover = new UiMotion(Invalidate, UiEasing.Smooth);
-        MouseEnter += (_, _) => hover.To(1, 360);
+        MouseEnter += (_, _) => hover.To(1, UiTheme.PreviewEnterDuration);
         MouseLeave += (_, _) => LeavePreview();
         Click += (_, _) => activate();
         var zoom = new PreviewZoom { Anchor = AnchorStyles.Right | AnchorStyles.Bottom, Size = new Size(30, 30), AccessibleName = "Увеличить: " + title };
         zoom.Click += (_, _) => ImageLightbox.ShowFile(FindForm(), originalPath, title);
-        zoom.MouseEnter += (_, _) => hover.To(1, 360);
+        zoom.MouseEnter += (_, _) => hover.To(1, UiTheme.PreviewEnterDuration);
         zoom.MouseLeave += (_, _) => LeavePreview();
         Controls.Add(zoom);
         // Keeps the 30-pixel zoom button 4 pixels inside the bottom-right corner after every
@@ -84,7 +84,7 @@ internal sealed class OptionPreview : PictureBox
 
     // Card edges reopen the pointer-hit surface before Windows necessarily reports the mouse as
     // leaving the older gesture area. Reading the screen cursor here stops enter/leave animation feedback.
-    private void LeavePreview() { if (IsHandleCreated && !IsDisposed) BeginInvoke(() => { if (!IsDisposed && !ClientRectangle.Contains(PointToClient(Cursor.Position))) hover.To(0, 420); }); }
+    private void LeavePreview() { if (IsHandleCreated && !IsDisposed) BeginInvoke(() => { if (!IsDisposed && !ClientRectangle.Contains(PointToClient(Cursor.Position))) hover.To(0, UiTheme.PreviewExitDuration); }); }
 
     protected override void OnVisibleChanged(EventArgs e)
     {

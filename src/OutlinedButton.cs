@@ -62,12 +62,12 @@ internal sealed class OutlinedButton : Button
     /// <summary>
     /// The sheen restarts from 0 on every enter, and only on primary buttons.
     /// </summary>
-    protected override void OnMouseEnter(EventArgs e) { base.OnMouseEnter(e); hover.To(1, 170); if (!Secondary) { sheen.Set(0); sheen.To(1, 600); } }
-    protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); hover.To(0, 170); press.To(0, 95); }
-    protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); if (e.Button == MouseButtons.Left) press.To(1, 95); }
-    protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); press.To(0, 95); }
-    protected override void OnKeyDown(KeyEventArgs e) { base.OnKeyDown(e); if (e.KeyCode == Keys.Space) press.To(1, 95); }
-    protected override void OnKeyUp(KeyEventArgs e) { base.OnKeyUp(e); press.To(0, 95); }
+    protected override void OnMouseEnter(EventArgs e) { base.OnMouseEnter(e); hover.To(1, UiTheme.HoverDuration); if (!Secondary) { sheen.Set(0); sheen.To(1, UiTheme.SheenDuration); } }
+    protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); hover.To(0, UiTheme.HoverDuration); press.To(0, UiTheme.PressDuration); }
+    protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); if (e.Button == MouseButtons.Left) press.To(1, UiTheme.PressDuration); }
+    protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); press.To(0, UiTheme.PressDuration); }
+    protected override void OnKeyDown(KeyEventArgs e) { base.OnKeyDown(e); if (e.KeyCode == Keys.Space) press.To(1, UiTheme.PressDuration); }
+    protected override void OnKeyUp(KeyEventArgs e) { base.OnKeyUp(e); press.To(0, UiTheme.PressDuration); }
     /// <summary>
     /// ?. covers calls made before the constructor has created the motions.
     /// </summary>
