@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 
 
 namespace SolmeDor
@@ -13,8 +14,8 @@ namespace SolmeDor
   internal string ConfigHash { get; }
   internal string Name = "", ModuleName = "", Version = "", Identity = "", Image = "";
   internal List<FomodStep> Steps = new();
-  internal List<System.Xml.Linq.XElement> Required = new(), Conditional = new();
-  internal System.Xml.Linq.XElement Dependencies;
+  internal List<XElement> Required = new(), Conditional = new();
+  internal XElement Dependencies;
   internal FomodDocument(ModArchive archive, string installer)
   {
     // Root is the installer path minus the trailing "fomod/ModuleConfig.xml", so
@@ -36,16 +37,16 @@ namespace SolmeDor
     string infoPath=ModArchive.Join(Root,"fomod/Info.xml"); if(archive.Contains(infoPath)){var info=ModPaths.Xml(archive.Extract(infoPath)).Root; Name=info?.Element("Name")?.Value??Name; Version=info?.Element("Version")?.Value??""; string id=info?.Element("Id")?.Value??info?.Element("ID")?.Value??""; string site=info?.Element("Website")?.Value??""; Identity=!string.IsNullOrWhiteSpace(id)?"nexus:"+id:!string.IsNullOrWhiteSpace(site)?"website:"+site.Trim().TrimEnd('/').ToLowerInvariant():"fomod:"+Name.Trim().ToLowerInvariant();} else Identity="fomod:"+Name.Trim().ToLowerInvariant();
     // Step, group and option ids follow the position after Ordered sorting, not the XML position,
     // so "step:0/group:1/option:2" changes if the names or order attribute change.
-    int si=0; foreach(var s in Ordered(config.Element("installSteps"),"installStep")){var step=new FomodStep{Id="step:"+(si++),Name=RequiredAttr(s,"name"),Visible=s.Element("visible")}; int gi=0; foreach(var g in Ordered(s.Element("optionalFileGroups"),"group")){var group=new FomodGroup{Id=step.Id+"/group:"+(gi++),Name=RequiredAttr(g,"name"),Kind=RequiredAttr(g,"type")}; Ensure(group.Kind,new[]{"SelectExactlyOne","SelectAtMostOne","SelectAtLeastOne","SelectAny","SelectAll"},"тип группы"); int oi=0; foreach(var p in Ordered(g.Element("plugins"),"plugin")){var option=new FomodOption{Id=group.Id+"/option:"+(oi++),Name=RequiredAttr(p,"name"),Description=p.Element("description")?.Value??"",Image=p.Element("image")?.Attribute("path")?.Value??"",Descriptor=p.Element("typeDescriptor"),Files=p.Element("files")?.Elements().ToList()??new()}; foreach(var f in p.Element("conditionFlags")?.Elements("flag")??Enumerable.Empty<System.Xml.Linq.XElement>()) option.Flags[RequiredAttr(f,"name")]=f.Value; group.Options.Add(option);} step.Groups.Add(group);} Steps.Add(step);}
+    int si=0; foreach(var s in Ordered(config.Element("installSteps"),"installStep")){var step=new FomodStep{Id="step:"+(si++),Name=RequiredAttr(s,"name"),Visible=s.Element("visible")}; int gi=0; foreach(var g in Ordered(s.Element("optionalFileGroups"),"group")){var group=new FomodGroup{Id=step.Id+"/group:"+(gi++),Name=RequiredAttr(g,"name"),Kind=RequiredAttr(g,"type")}; Ensure(group.Kind,new[]{"SelectExactlyOne","SelectAtMostOne","SelectAtLeastOne","SelectAny","SelectAll"},"тип группы"); int oi=0; foreach(var p in Ordered(g.Element("plugins"),"plugin")){var option=new FomodOption{Id=group.Id+"/option:"+(oi++),Name=RequiredAttr(p,"name"),Description=p.Element("description")?.Value??"",Image=p.Element("image")?.Attribute("path")?.Value??"",Descriptor=p.Element("typeDescriptor"),Files=p.Element("files")?.Elements().ToList()??new()}; foreach(var f in p.Element("conditionFlags")?.Elements("flag")??Enumerable.Empty<XElement>()) option.Flags[RequiredAttr(f,"name")]=f.Value; group.Options.Add(option);} step.Groups.Add(group);} Steps.Add(step);}
   }
   /// <summary>
   /// An absent order attribute means Ascending. Ascending and Descending sort by the name attribute
   /// ignoring case, and Explicit keeps the document order.
   /// </summary>
-  static IEnumerable<System.Xml.Linq.XElement> Ordered(System.Xml.Linq.XElement? parent,string name){var items=parent?.Elements(name)??Enumerable.Empty<System.Xml.Linq.XElement>(); string order=parent?.Attribute("order")?.Value??"Ascending"; Ensure(order,new[]{"Explicit","Ascending","Descending"},"порядок"); return order=="Explicit"?items:order=="Ascending"?items.OrderBy(x=>x.Attribute("name")?.Value,StringComparer.OrdinalIgnoreCase):items.OrderByDescending(x=>x.Attribute("name")?.Value,StringComparer.OrdinalIgnoreCase);}
+  static IEnumerable<XElement> Ordered(XElement? parent,string name){var items=parent?.Elements(name)??Enumerable.Empty<XElement>(); string order=parent?.Attribute("order")?.Value??"Ascending"; Ensure(order,new[]{"Explicit","Ascending","Descending"},"порядок"); return order=="Explicit"?items:order=="Ascending"?items.OrderBy(x=>x.Attribute("name")?.Value,StringComparer.OrdinalIgnoreCase):items.OrderByDescending(x=>x.Attribute("name")?.Value,StringComparer.OrdinalIgnoreCase);}
   static readonly Dictionary<string,string[]> Children=new(){{"config",new[]{"moduleName","moduleImage","moduleDependencies","requiredInstallFiles","installSteps","conditionalFileInstalls"}},{"moduleName",Array.Empty<string>()},{"moduleImage",Array.Empty<string>()},{"moduleDependencies",new[]{"dependencies","fileDependency","flagDependency","gameDependency","foseDependency"}},{"dependencies",new[]{"dependencies","fileDependency","flagDependency","gameDependency","foseDependency"}},{"visible",new[]{"dependencies","fileDependency","flagDependency","gameDependency","foseDependency"}},{"fileDependency",Array.Empty<string>()},{"flagDependency",Array.Empty<string>()},{"gameDependency",Array.Empty<string>()},{"foseDependency",Array.Empty<string>()},{"requiredInstallFiles",new[]{"file","folder"}},{"files",new[]{"file","folder"}},{"file",Array.Empty<string>()},{"folder",Array.Empty<string>()},{"installSteps",new[]{"installStep"}},{"installStep",new[]{"visible","optionalFileGroups"}},{"optionalFileGroups",new[]{"group"}},{"group",new[]{"plugins"}},{"plugins",new[]{"plugin"}},{"plugin",new[]{"description","image","files","conditionFlags","typeDescriptor"}},{"description",Array.Empty<string>()},{"image",Array.Empty<string>()},{"conditionFlags",new[]{"flag"}},{"flag",Array.Empty<string>()},{"typeDescriptor",new[]{"type","dependencyType"}},{"type",Array.Empty<string>()},{"dependencyType",new[]{"defaultType","patterns"}},{"defaultType",Array.Empty<string>()},{"patterns",new[]{"pattern"}},{"pattern",new[]{"dependencies","type","files"}},{"conditionalFileInstalls",new[]{"patterns"}}};
   static readonly Dictionary<string,string[]> Attributes=new(){{"config",new[]{"solrotorClientVersion"}},{"moduleName",new[]{"position","colour"}},{"moduleImage",new[]{"path","showImage","showFade","height"}},{"moduleDependencies",new[]{"operator"}},{"dependencies",new[]{"operator"}},{"visible",new[]{"operator"}},{"fileDependency",new[]{"file","state"}},{"flagDependency",new[]{"flag","value"}},{"gameDependency",new[]{"version"}},{"foseDependency",new[]{"version"}},{"file",new[]{"source","destination","priority","alwaysInstall","installIfUsable"}},{"folder",new[]{"source","destination","priority","alwaysInstall","installIfUsable"}},{"installSteps",new[]{"order"}},{"installStep",new[]{"name"}},{"optionalFileGroups",new[]{"order"}},{"group",new[]{"name","type"}},{"plugins",new[]{"order"}},{"plugin",new[]{"name"}},{"image",new[]{"path"}},{"flag",new[]{"name"}},{"type",new[]{"name"}},{"defaultType",new[]{"name"}}};
-  static void Validate(System.Xml.Linq.XElement element)
+  static void Validate(XElement element)
   {
    string name=element.Name.LocalName;
    if(element.Name.NamespaceName.Length!=0||!Children.TryGetValue(name,out var children))throw new InvalidDataException("Неподдерживаемая конструкция XML FOMOD: "+element.Name);
@@ -74,7 +75,7 @@ namespace SolmeDor
    // true/false in any case, or 0/1.
    if(name is "file" or "folder"){ModPaths.Clean(RequiredAttr(element,"source"),allowRoot:true);ModPaths.Clean(element.Attribute("destination")?.Value??"",allowRoot:true);if(element.Attribute("priority")is not null&&!int.TryParse(element.Attribute("priority")!.Value,out _))throw new InvalidDataException("Некорректный приоритет файла FOMOD.");foreach(var a in new[]{"alwaysInstall","installIfUsable"})if(element.Attribute(a)is not null&&!bool.TryParse(element.Attribute(a)!.Value,out _)&&element.Attribute(a)!.Value is not "0" and not "1")throw new InvalidDataException("Некорректное логическое значение FOMOD: "+a);}
   }
-  internal static string RequiredAttr(System.Xml.Linq.XElement e,string a)=>e.Attribute(a)?.Value??throw new InvalidDataException("Отсутствует обязательный атрибут "+e.Name+"/"+a);
+  internal static string RequiredAttr(XElement e,string a)=>e.Attribute(a)?.Value??throw new InvalidDataException("Отсутствует обязательный атрибут "+e.Name+"/"+a);
   static void Ensure(string value,string[] allowed,string what){if(!allowed.Contains(value))throw new InvalidDataException("Неподдерживаемый "+what+" FOMOD: "+value);}
   internal string Type(FomodOption o,FomodEnvironment env,IReadOnlyDictionary<string,string> flags)
   {
@@ -82,14 +83,14 @@ namespace SolmeDor
     // pattern whose dependencies hold decides, falling back to defaultType.
     var direct=o.Descriptor?.Element("type"); if(direct!=null)return RequiredAttr(direct,"name");
     var dependency=o.Descriptor?.Element("dependencyType"); if(dependency==null)return "Optional";
-    foreach(var pattern in dependency.Element("patterns")?.Elements("pattern")??Enumerable.Empty<System.Xml.Linq.XElement>())if(env.Evaluate(pattern.Element("dependencies"),flags))return RequiredAttr(pattern.Element("type")??throw new InvalidDataException("В pattern отсутствует type."),"name");
+    foreach(var pattern in dependency.Element("patterns")?.Elements("pattern")??Enumerable.Empty<XElement>())if(env.Evaluate(pattern.Element("dependencies"),flags))return RequiredAttr(pattern.Element("type")??throw new InvalidDataException("В pattern отсутствует type."),"name");
     return RequiredAttr(dependency.Element("defaultType")??throw new InvalidDataException("В dependencyType отсутствует defaultType."),"name");
   }
   internal List<ModInput> ResolveFiles(FomodSession session,UserModStore? streamStore=null)
   {
     var paths=ResolvePaths(session);
     if(streamStore!=null&&Archive.HasVerifiedManifest)return Archive.ResolvedFilesVerifiedStream(paths,streamStore);
-    return paths.Select(f=>new ModInput{RelativePath=f.Item2,SourcePath=Archive.Extract(f.Item1)}).ToList();
+    return paths.Select(f=>new ModInput{RelativePath=f.relative,SourcePath=Archive.Extract(f.source)}).ToList();
   }
   internal List<(string source,string relative)> ResolvePaths(FomodSession session)
   {
@@ -97,8 +98,8 @@ namespace SolmeDor
     // choices. Any session error stops resolution.
     session.Recalculate();
     if(session.Errors.Count>0)throw new InvalidDataException(string.Join("\r\n",session.Errors));
-    var candidates=new List<(System.Xml.Linq.XElement e,int order)>();int seq=0;
-    void add(IEnumerable<System.Xml.Linq.XElement> files){foreach(var f in files)candidates.Add((f,seq++));}
+    var candidates=new List<(XElement e,int order)>();int seq=0;
+    void add(IEnumerable<XElement> files){foreach(var f in files)candidates.Add((f,seq++));}
     add(Required);
     foreach(var step in Steps)foreach(var group in step.Groups)foreach(var option in group.Options)
     {
@@ -109,7 +110,7 @@ namespace SolmeDor
       string type=session.Types.GetValueOrDefault(option.Id,"NotUsable");
       add(option.Files.Where(f=>selected||Bool(f,"alwaysInstall")||(Bool(f,"installIfUsable")&&type!="NotUsable")));
     }
-    foreach(var p in Conditional)if(session.Environment.Evaluate(p.Element("dependencies"),session.Flags))add(p.Element("files")?.Elements()??Enumerable.Empty<System.Xml.Linq.XElement>());
+    foreach(var p in Conditional)if(session.Environment.Evaluate(p.Element("dependencies"),session.Flags))add(p.Element("files")?.Elements()??Enumerable.Empty<XElement>());
     var dest=new Dictionary<string,ModInput>(StringComparer.OrdinalIgnoreCase);
     // Candidates are applied in ascending priority (missing priority counts as 0), ties kept in
     // document order, and each later write to the same destination key replaces the earlier one.
@@ -153,6 +154,6 @@ namespace SolmeDor
   /// Only "1" or "true" in any case counts as set. Anything else, including an absent attribute, is
   /// false.
   /// </summary>
-  static bool Bool(System.Xml.Linq.XElement e,string a)=>e.Attribute(a)?.Value=="1"||string.Equals(e.Attribute(a)?.Value,"true",StringComparison.OrdinalIgnoreCase);
+  static bool Bool(XElement e,string a)=>e.Attribute(a)?.Value=="1"||string.Equals(e.Attribute(a)?.Value,"true",StringComparison.OrdinalIgnoreCase);
  }
 }

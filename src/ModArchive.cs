@@ -37,7 +37,7 @@ try
 if(ModPaths.Plugin(Path.GetFileName(archive))){entries.Add(Path.GetFileName(archive),Path.GetFileName(archive));UnpackedBytes=new FileInfo(archive).Length;return;}
 // Directories are skipped and unknown sizes are refused; the checked sum throws on overflow
 // instead of wrapping. Two archive paths that clean to the same key, ignoring case, are rejected.
-foreach(var e0 in zip.ListEntryDetails(archive)){var e=ModPaths.Clean(e0.Path);if(e0.IsDirectory)continue;if(e0.Size<0)throw new InvalidDataException("Неизвестен размер файла в архиве: "+e);UnpackedBytes=checked(UnpackedBytes+e0.Size);if(!entries.TryAdd(e,e0.Path))throw new InvalidDataException("Повторный путь в архиве: "+e);sizes.Add(e,e0.Size);}
+foreach(var entry in zip.ListEntryDetails(archive)){var key=ModPaths.Clean(entry.Path);if(entry.IsDirectory)continue;if(entry.Size<0)throw new InvalidDataException("Неизвестен размер файла в архиве: "+key);UnpackedBytes=checked(UnpackedBytes+entry.Size);if(!entries.TryAdd(key,entry.Path))throw new InvalidDataException("Повторный путь в архиве: "+key);sizes.Add(key,entry.Size);}
 OfficialUpdate=entries.ContainsKey("solrotor-update.json");
 // An update manifest found under any folder rather than at the root aborts loading, so such a
 // package cannot be installed as an ordinary mod.

@@ -125,11 +125,11 @@ internal sealed class UserModsForm : ModDialog
             if (path.PinnedHash != null && path.PinnedOwner != null && choices.Any(o => o.Id == path.PinnedOwner))
                 choices.Add(new FileOwnerChoice { Id = "pinned:" + path.PinnedOwner, Name = "Сохранённая прежняя версия" });
             int row = files.Rows.Add(); var r = files.Rows[row]; r.Tag = rel; r.Cells[0].Value = path.RelativePath;
-            r.Cells[1].Value = store.OwnerName(store.Registry, rel, winner.Item1) + (path.PinnedHash != null && path.PinnedOwner == winner.Item1 ? " (сохранённая прежняя версия)" : "");
+            r.Cells[1].Value = store.OwnerName(store.Registry, rel, winner.Owner) + (path.PinnedHash != null && path.PinnedOwner == winner.Owner ? " (сохранённая прежняя версия)" : "");
             var cell = (DataGridViewComboBoxCell)r.Cells[2]; cell.DataSource = choices; cell.DisplayMember = "Name"; cell.ValueMember = "Id";
             // Owner ids, "base" and "pinned:<id>" share one value space; the combo value is
             // whichever form matches the current winner so the cell shows the active choice.
-            cell.Value = path.PinnedHash != null && path.PinnedOwner == winner.Item1 ? "pinned:" + winner.Item1 : winner.Item1;
+            cell.Value = path.PinnedHash != null && path.PinnedOwner == winner.Owner ? "pinned:" + winner.Owner : winner.Owner;
             r.Cells[0].ToolTipText = path.RelativePath;
         }
     }
@@ -144,7 +144,7 @@ internal sealed class UserModsForm : ModDialog
         files.EndEdit();
         var changes = new Dictionary<string, string>();
         foreach (DataGridViewRow row in files.Rows) if (row.Tag is string rel && row.Cells[2].Value is string id
-            && (store.Winner(store.Registry, rel).Item1 != id || store.Registry.Paths[rel].PinnedHash != null)) changes[rel] = id;
+            && (store.Winner(store.Registry, rel).Owner != id || store.Registry.Paths[rel].PinnedHash != null)) changes[rel] = id;
         if (changes.Count > 0) Run(() => store.SelectOwners(changes));
     }
     /// <summary>
